@@ -21,7 +21,9 @@ namespace ShortcutToolkit.Services
             bool createdNew;
             // Initially owned: when createdNew is true, this thread holds the mutex.
             _mutex = new Mutex(true, mutexName, out createdNew);
-            if (!createdNew)
+            // Mono does not share named mutexes between processes, so a lock file left by another
+            // instance leads to the same liveness check.
+            if (!createdNew || File.Exists(AppPaths.LockFile))
             {
                 // 撞上旧锁时,确认那个实例是不是真的还活着 ——
                 // 强杀/崩溃后,前一个实例可能根本没来得及释放锁文件,

@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Threading;
+using Xunit;
+
+// 多个测试共用 data\ 下的文件与静态设置缓存，不能并行。
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ShortcutToolkit.Tests
+{
+    /// <summary>测试用临时目录，Dispose 时整个删除。</summary>
+    public sealed class TempDir : IDisposable
+    {
+        public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "stk-" + Guid.NewGuid().ToString("N"));
+
+        public TempDir() { Directory.CreateDirectory(Path); }
+
+        /// <summary>写入一个文本文件（UTF-8 无 BOM），返回完整路径。</summary>
+        public string File(string rel, string text = "")
+        {
+            string full = System.IO.Path.Combine(Path, rel);
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(full));
+            System.IO.File.WriteAllText(full, text);
+            return full;
+        }
+
+        public string Dir(string rel)
+        {
+            string full = System.IO.Path.Combine(Path, rel);
+            Directory.CreateDirectory(full);
+            return full;
+        }
+
+        public void Dispose() { try { Directory.Delete(Path, true); } catch { } }
+    }
+
+    /// <summary>在 127.0.0.1 的空闲端口上把一个目录当静态站点提供（平台替身）。</summary>
+    public sealed class StaticHttpServer : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly string _root;
+        public string BaseUrl { get; }
+        public List<string> Requests { get; } = new List<string>();
+
+        public StaticHttpServer(string root)
+        {
+            _root = root;
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            BaseUrl = "http://127.0.0.1:" + port + "/";
+            _listener.Prefixes.Add(BaseUrl);
+            _listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        private void Serve()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = _listener.GetContext(); } catch { return; }
+                string rel = Uri.UnescapeDataString(ctx.Request.Url.AbsolutePath).TrimStart('/');
+                lock (Requests) Requests.Add("/" + rel);
+                string file = System.IO.Path.Combine(_root, rel);
+                try
+                {
+                    if (System.IO.File.Exists(file))
+                    {
+                        byte[] data = System.IO.File.ReadAllBytes(file);
+                        ctx.Response.ContentLength64 = data.Length;
+                        ctx.Response.OutputStream.Write(data, 0, data.Length);
+                    }
+                    else ctx.Response.StatusCode = 404;
+                    ctx.Response.Close();
+                }
+                catch { }
+            }
+        }
+
+        public void Dispose() { try { _listener.Stop(); _listener.Close(); } catch { } }
+    }
+}
