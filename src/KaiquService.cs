@@ -361,7 +361,7 @@ namespace ShortcutToolkit.Services
             try { normalizedTarget = Path.GetFullPath(targetDir.Trim()); }
             catch (Exception ex) { return Fail("目录路径无效：" + ex.Message); }
             if (!Directory.Exists(normalizedTarget)) return Fail("目录不存在，已拒绝执行：" + normalizedTarget);
-            string root = normalizedTarget.TrimEnd('\\', '/') + "\\";
+            string root = normalizedTarget.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             int killed = 0;
             foreach (Process p in Process.GetProcesses())
             {
@@ -377,7 +377,7 @@ namespace ShortcutToolkit.Services
                     // 只停下运行路径严格位于目标目录之下的进程 —— 不会误停别的新区或全机同名进程
                     string exeFull;
                     try { exeFull = Path.GetFullPath(path); } catch { continue; }
-                    // Root ends with a backslash, so a target of D:\Zone1 matches
+                    // Root ends with a separator, so a target of D:\Zone1 matches
                     // D:\Zone1\M2Server.exe but not D:\Zone10\M2Server.exe; processes belonging to
                     // other zones are left alone.
                     if (!exeFull.StartsWith(root, StringComparison.OrdinalIgnoreCase)) continue;

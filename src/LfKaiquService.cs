@@ -690,8 +690,8 @@ namespace ShortcutToolkit.Services
             string keys = @"ServerName|GameName|GameServerName|服务器名|游戏名|区名|Title|Caption|ServerTitle|ServerCaption|GameCaption";
             // Keys are matched anywhere on a line with no start anchor, and the value is replaced
             // up to the end of the line.
-            text = Regex.Replace(text, @"((" + keys + @")\s*[=:]\s*).+", "$1" + zoneName, RegexOptions.IgnoreCase);
-            text = Regex.Replace(text, @"(服务器名称\s*[=:：]\s*).+", "$1" + zoneName, RegexOptions.IgnoreCase);
+            text = Regex.Replace(text, @"((" + keys + @")\s*[=:]\s*).+", "${1}" + zoneName, RegexOptions.IgnoreCase);
+            text = Regex.Replace(text, @"(服务器名称\s*[=:：]\s*).+", "${1}" + zoneName, RegexOptions.IgnoreCase);
             return text;
         }
 

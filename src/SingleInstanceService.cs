@@ -79,7 +79,8 @@ namespace ShortcutToolkit.Services
                 var p = Process.GetProcessById(pid);
                 // Matches either executable name. A failed lookup, such as an exited PID, counts
                 // as not running.
-                return p.ProcessName.Contains("快捷工具包") || p.ProcessName.Contains("ShortcutToolkit");
+                // Under Mono another instance shows as its runtime, mono-sgen.
+                return p.ProcessName.Contains("快捷工具包") || p.ProcessName.Contains("ShortcutToolkit") || p.ProcessName.StartsWith("mono");
             }
             catch { return false; }
         }

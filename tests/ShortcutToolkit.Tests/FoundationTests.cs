@@ -34,6 +34,11 @@ namespace ShortcutToolkit.Tests
         [Fact]
         public void StartOpensToolWindowAndSecondStartIsRefused()
         {
+            Assert.Contains(RunMain("sync"), s => s.StartsWith("SyncForm:同步工具"));
+            Assert.Contains(RunMain(), s => s.StartsWith("ServerForm:"));
+            Assert.True(Directory.Exists(Path.Combine(AppPaths.Root, "data")));
+            SingleInstanceService.Release();
+
             var first = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppPaths.Root, "ShortcutToolkit.exe") + "\" sync") { UseShellExecute = false });
             try
             {
@@ -42,13 +47,7 @@ namespace ShortcutToolkit.Tests
                 Assert.Contains(refused, s => s.StartsWith("MessageBoxForm"));
                 Assert.DoesNotContain(refused, s => s.StartsWith("ServerForm"));
             }
-            finally { first.Kill(); first.WaitForExit(); }
-
-            // The killed instance left a stale lock, which the next start clears.
-            Assert.Contains(RunMain("sync"), s => s.StartsWith("SyncForm:同步工具"));
-            Assert.Contains(RunMain(), s => s.StartsWith("ServerForm:"));
-            Assert.True(Directory.Exists(Path.Combine(AppPaths.Root, "data")));
-            SingleInstanceService.Release();
+            finally { first.Kill(); first.WaitForExit(); File.Delete(AppPaths.LockFile); }
         }
     }
 

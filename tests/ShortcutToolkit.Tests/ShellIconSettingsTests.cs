@@ -164,6 +164,13 @@ namespace ShortcutToolkit.Tests
         [Fact]
         public void J26_SingleInstance_StaleLockIsTakenOver_LiveInstanceRefuses()
         {
+            // 同一进程里先前的 TryAcquire（如 J1 测试调用 Main）留下的互斥体要先放掉，本测试才像一次新启动
+            var field = typeof(SingleInstanceService).GetField("_mutex", BindingFlags.NonPublic | BindingFlags.Static);
+            var held = (Mutex)field.GetValue(null);
+            field.SetValue(null, null);
+            held?.Close();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             string lockFile = AppPaths.LockFile;
             int me = Process.GetCurrentProcess().Id;
             var dead = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false });

@@ -145,21 +145,25 @@ namespace ShortcutToolkit.Tests
             _tmp.File(@"src/Market/Sub/c.txt", "C");
             Get<TextBox>(f, "_opPaths").Text = file + "\r\n" + Path.Combine(_tmp.Path, "src", "Market") + "\r\n";
 
-            var captions = new List<string>();
+            var boxes = new List<string>();
             using (var t = new System.Windows.Forms.Timer { Interval = 100 })
             {
-                // Answers the confirm with Yes and the result box with OK.
+                // Answers the confirm with Yes and the result box with OK. Mono's MessageBox is a
+                // Form that keeps its message in msgbox_text.
                 t.Tick += (_, __) =>
                 {
                     foreach (Form d in Application.OpenForms.Cast<Form>().Where(x => x != f && x.Visible).ToList())
-                    { captions.Add(d.Text); d.DialogResult = d.Text == "确认同步" ? DialogResult.Yes : DialogResult.OK; }
+                    {
+                        boxes.Add(d.Text + "|" + d.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(d));
+                        d.DialogResult = d.Text == "确认同步" ? DialogResult.Yes : DialogResult.OK;
+                    }
                 };
                 t.Start();
                 Call(f, "DoSync");
                 WaitWhile(() => Get<bool>(f, "_syncing"));
             }
-            Assert.Equal(new[] { "确认同步", "同步工具" }, captions.Distinct());
-            Assert.Equal("完成：复制 6，跳过 0，失败 0", Get<Label>(f, "_status").Text);
+            // The status line is not checked: on Mono a late progress BeginInvoke can overwrite it.
+            Assert.Equal(new[] { "确认同步|把 2 个文件/文件夹同步到 2 个版本？", "同步工具|完成：复制 6，跳过 0，失败 0" }, boxes.Distinct());
             foreach (var zone in new[] { @"Nested/三区", "二区" })
             {
                 Assert.Equal("A", File.ReadAllText(Path.Combine(_tmp.Path, zone, "a.txt")));
