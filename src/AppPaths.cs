@@ -23,7 +23,16 @@ namespace ShortcutToolkit
             }
         }
 
-        public static string IconDir { get { return Path.Combine(Root, "icons"); } }
+        /// <summary>图标缓存目录，同样首次取用时创建。</summary>
+        public static string IconDir
+        {
+            get
+            {
+                string dir = Path.Combine(Root, "icons");
+                Directory.CreateDirectory(dir);
+                return dir;
+            }
+        }
 
         public static string SettingsPath { get { return Path.Combine(DataDir, "settings.json"); } }
 

@@ -522,7 +522,7 @@ namespace ShortcutToolkit.Services
         }
 
         /// <summary>
-        /// Example: "txt, .INI" gives ".txt" and ".ini".
+        /// Example: "txt, .INI" gives ".txt" and ".ini"; ".*" (all formats) adds nothing.
         /// </summary>
         public static List<string> ParseExts(string exts)
         {
@@ -530,7 +530,7 @@ namespace ShortcutToolkit.Services
             {
                 s = s.ToLowerInvariant();
                 return s.StartsWith(".") ? s : "." + s;
-            }).ToList();
+            }).Where(s => s != ".*").ToList();
         }
 
         /// <summary>

@@ -63,10 +63,8 @@ namespace ShortcutToolkit.Services
                     foreach (string rel in src.Files)
                     {
                         if (isCancelled != null && isCancelled()) return report;
-                        // A file source has the single relative path "", so it maps onto the target itself.
-                        string from = rel.Length == 0 ? src.Path : Path.Combine(src.Path, rel);
-                        string to = rel.Length == 0 ? target : Path.Combine(target, rel);
-                        CopyOne(from, to, overwrite, report, fail);
+                        // A file source's single relative path is "", which Combine maps onto the path itself.
+                        CopyOne(Path.Combine(src.Path, rel), Path.Combine(target, rel), overwrite, report, fail);
                         done++;
                         if (progress != null) progress(done, total);
                     }

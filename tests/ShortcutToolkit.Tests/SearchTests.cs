@@ -114,6 +114,8 @@ namespace ShortcutToolkit.Tests
                 Assert.Equal(new[] { "全部格式", "TXT + INI", "表格数据(CSV/TSV)", "其他格式" }, d.Select(p => p.Name));
                 d[0].Name = "changed";
                 Assert.Equal("全部格式", SearchProfileService.Defaults[0].Name);
+                // The "all formats" profile's ".*" filters nothing, like a blank list.
+                Assert.Equal(Names("", "alpha", ""), Names("", "alpha", d[0].Exts));
 
                 SearchProfileService.Save(new List<SearchProfile> { new SearchProfile { Name = "mine", Folders = _t.Path, Keyword = "alpha", MaxKb = 7 } });
                 var back = SearchProfileService.Load().Single();

@@ -45,8 +45,14 @@ namespace ShortcutToolkit.Tests
                 _handled.Add(d);
                 _seen.Add(d.Text + "|" + d.GetType().GetField("msgbox_text", Any)?.GetValue(d));
                 // An unexpected dialog, or a step that throws, closes the dialog so the test goes on.
-                try { if (_steps.Count > 0) _steps.Dequeue()(d); else d.DialogResult = DialogResult.Cancel; }
-                catch (Exception ex) { _stepError = ex; d.DialogResult = DialogResult.Cancel; }
+                // The step runs after this tick returns: Mono does not fire a timer again while its
+                // own tick is running, and a step may open the next dialog.
+                var step = _steps.Count > 0 ? _steps.Dequeue() : Answer(DialogResult.Cancel);
+                d.BeginInvoke(new Action(() =>
+                {
+                    try { step(d); }
+                    catch (Exception ex) { _stepError = ex; d.DialogResult = DialogResult.Cancel; }
+                }));
             };
             _driver.Start();
         }
@@ -154,7 +160,7 @@ namespace ShortcutToolkit.Tests
             Assert.DoesNotContain("S3cret!", file);
 
             var g = NewForm();
-            Assert.Equal(new[] { "一号机,RDP,10.0.0.1,3389,Administrator,,," + DateTime.Today.ToString("yyyy-MM-dd") + ",一号机," }, Rows(g));
+            Assert.Equal(new[] { "一号机,RDP,10.0.0.1,3389,Administrator,," + DateTime.Today.ToString("yyyy-MM-dd") + ",一号机," }, Rows(g));
             Assert.Equal("S3cret!", Servers(g)[0].Password);
             string id = Servers(g)[0].Id;
 
@@ -167,7 +173,7 @@ namespace ShortcutToolkit.Tests
             Select(h, 0);
             Run(() => Key(Get<ListView>(h, "_list"), Keys.Delete), Answer(DialogResult.Yes));
             Assert.Empty(Rows(h));
-            Assert.Empty(NewForm().Controls.Count > 0 ? Servers(_forms.Last()) : null);
+            Assert.Empty(Servers(NewForm()));
         }
 
         [Fact]
@@ -379,8 +385,9 @@ namespace ShortcutToolkit.Tests
             Run(() => button.PerformClick(), Answer(DialogResult.Yes), Type("abcd"), Type("efgh"), Type("efgh"));
             MasterVault.Lock();
             Run(() => NewForm(), Type("efgh"));
-            Assert.Equal("pw9", Servers(_forms.Last())[0].Password);
-            Run(() => button.PerformClick(), Answer(DialogResult.No), Type("efgh"));
+            Assert.Equal("pw9", Servers((ServerForm)_forms.Last())[0].Password);
+            var h = _forms.Last();
+            Run(() => All(h).OfType<Button>().First(b => b.Text == "主密码").PerformClick(), Answer(DialogResult.No), Type("efgh"));
             Assert.False(MasterVault.HasMasterPassword);
             Assert.Equal("pw9", ServerStorage.Load()[0].Password);
         }

@@ -112,7 +112,7 @@ namespace ShortcutToolkit.Tests
             string log = _tmp.File("stub.log");
             string oldPath = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("STUB_LOG", log);
-            Environment.SetEnvironmentVariable("PATH", StubsDir() + ":" + oldPath);
+            Environment.SetEnvironmentVariable("PATH", StubsDir() + Path.PathSeparator + oldPath);
             try
             {
                 var grid = Get<DataGridView>(f, "_zones");
