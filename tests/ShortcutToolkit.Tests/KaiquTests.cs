@@ -172,7 +172,8 @@ namespace ShortcutToolkit.Tests
         }
 
         // A stand-in for a game server program: <dir>/<exe> is a shell script that execs a copy of
-        // sleep at <dir>/bin/<exe>, so the running process has the component's name and lies in the zone.
+        // sleep at <dir>/bin/<exe>. Mono names a process after its binary, so the running process has
+        // the component's name and a path under the zone (a plain "exec sleep" would show as sleep).
         private static void StandIn(string dir, string exe)
         {
             string script = Path.Combine(dir, exe);
@@ -182,13 +183,15 @@ namespace ShortcutToolkit.Tests
             Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
         }
 
-        private static List<string> Running(string dir)
+        private static readonly string[] Names = { "DBServer", "M2Server", "LoginGate", "GameCenter" };
+
+        private static List<Process> Under(string dir) => Process.GetProcesses().Where(p =>
         {
-            var list = new List<string>();
-            foreach (var p in Process.GetProcesses())
-                try { var f = p.MainModule.FileName; if (f.StartsWith(dir + "/")) list.Add(p.ProcessName + "@" + f.Substring(dir.Length + 1)); } catch { }
-            return list.OrderBy(x => x, StringComparer.Ordinal).ToList();
-        }
+            try { return Names.Contains(p.ProcessName) && p.MainModule.FileName.StartsWith(dir + "/"); } catch { return false; }
+        }).ToList();
+
+        private static List<string> Running(string dir) =>
+            Under(dir).Select(p => p.ProcessName + "@" + p.MainModule.FileName.Substring(dir.Length + 1)).OrderBy(x => x, StringComparer.Ordinal).ToList();
 
         private static List<string> WaitFor(string dir, int count)
         {
@@ -198,8 +201,7 @@ namespace ShortcutToolkit.Tests
 
         private static void KillUnder(string dir)
         {
-            foreach (var p in Process.GetProcesses())
-                try { if (p.MainModule.FileName.StartsWith(dir + "/")) p.Kill(); } catch { }
+            foreach (var p in Under(dir)) try { p.Kill(); } catch { }
         }
 
         [Fact]

@@ -51,6 +51,18 @@ namespace ShortcutToolkit.Tests
             return (T)f.GetValue(target);
         }
 
+        /// <summary>Waits for a task on the calling thread, pumping WinForms messages (Mono keeps one message queue per thread).</summary>
+        private static T Pump<T>(Task<T> task)
+        {
+            while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(5); }
+            return task.GetAwaiter().GetResult();
+        }
+
+        private static void Pump(Task task)
+        {
+            Pump(task.ContinueWith(t => { t.GetAwaiter().GetResult(); return 0; }));
+        }
+
         private static string Const(string name)
         {
             return (string)typeof(StandaloneOnlineService).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -133,13 +145,13 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public async Task NoPlatform_StartAsyncDoesNothing()
+        public void NoPlatform_StartAsyncDoesNothing()
         {
             SettingsService.Load().PlatformBaseUrl = " ";
             using (var form = new Form())
             using (var service = new StandaloneOnlineService(Slug, form))
             {
-                await (Task)Call(service, "StartAsync");
+                Pump((Task)Call(service, "StartAsync"));
                 Assert.Empty(form.Controls);
                 Assert.False(File.Exists(Path.Combine(AppPaths.DataDir, "platform-cache.json")));
             }
@@ -170,7 +182,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public async Task Update_DownloadsCheckedPackage_AndPreparesScript()
+        public void Update_DownloadsCheckedPackage_AndPreparesScript()
         {
             using (var dir = new TempDir())
             using (var server = new StaticHttpServer(dir.Path))
@@ -179,11 +191,11 @@ namespace ShortcutToolkit.Tests
                 SettingsService.Load().PlatformBaseUrl = server.BaseUrl;
                 using (var platform = new OnlinePlatformService())
                 {
-                    var data = await platform.RefreshAsync(Slug);
+                    var data = Pump(platform.RefreshAsync(Slug));
                     Assert.Equal("同步工具", platform.LoadCache().About.Title);
                     var tool = data.Tools.Single();
                     var packages = new ToolPackageService(platform);
-                    var file = await packages.DownloadToolPackageAsync(tool, null, CancellationToken.None);
+                    var file = Pump(packages.DownloadToolPackageAsync(tool, null, CancellationToken.None));
                     Assert.EndsWith(".zip", file);
                     var script = packages.PrepareAutoInstall(tool, file);
                     var text = File.ReadAllText(script);
@@ -193,16 +205,16 @@ namespace ShortcutToolkit.Tests
 
                     // A size or hash that does not match the file is refused.
                     tool.LatestVersion.FileSize += 1;
-                    await Assert.ThrowsAsync<InvalidDataException>(() => packages.DownloadToolPackageAsync(tool, null, CancellationToken.None));
+                    Assert.Throws<InvalidDataException>(() => Pump(packages.DownloadToolPackageAsync(tool, null, CancellationToken.None)));
                     tool.LatestVersion.FileSize = null;
                     tool.LatestVersion.Sha256 = new string('0', 64);
-                    await Assert.ThrowsAsync<InvalidDataException>(() => packages.DownloadToolPackageAsync(tool, null, CancellationToken.None));
+                    Assert.Throws<InvalidDataException>(() => Pump(packages.DownloadToolPackageAsync(tool, null, CancellationToken.None)));
                 }
             }
         }
 
         /// <summary>Runs CheckUpdateAsync; a timer answers each update prompt with "以后再说" (ticking the skip box when shown).</summary>
-        private static async Task<List<bool>> CheckUpdate(OnlineBootstrapDto data)
+        private static List<bool> CheckUpdate(OnlineBootstrapDto data)
         {
             var prompts = new List<bool>();
             using (var form = new Form())
@@ -219,25 +231,25 @@ namespace ShortcutToolkit.Tests
                     prompt.DialogResult = DialogResult.No;
                 };
                 timer.Start();
-                await (Task)Call(service, "CheckUpdateAsync", data);
+                Pump((Task)Call(service, "CheckUpdateAsync", data));
             }
             return prompts;
         }
 
         [Fact]
-        public async Task Update_SkipIsHonoured_MandatoryIgnoresIt()
+        public void Update_SkipIsHonoured_MandatoryIgnoresIt()
         {
             using (var dir = new TempDir())
             {
                 WritePlatform(dir);
                 var data = JsonConvert.DeserializeObject<OnlineBootstrapDto>(File.ReadAllText(Path.Combine(dir.Path, "bootstrap", Slug + ".json")));
 
-                Assert.Equal(new[] { true }, await CheckUpdate(data));
+                Assert.Equal(new[] { true }, CheckUpdate(data));
                 Assert.True(StandaloneOnlineService.IsVersionSkipped(Slug, "2.0.0"));
-                Assert.Empty(await CheckUpdate(data));
+                Assert.Empty(CheckUpdate(data));
 
                 data.Tools[0].LatestVersion.UpdateMode = "Mandatory";
-                Assert.Equal(new[] { false }, await CheckUpdate(data));
+                Assert.Equal(new[] { false }, CheckUpdate(data));
             }
         }
     }

@@ -17,7 +17,7 @@ namespace ShortcutToolkit.Tests
     /// <summary>J22 published software and J23 tool packages, against a static platform on 127.0.0.1.</summary>
     public class PackageTests : IDisposable
     {
-        private static readonly string[] Written = { AppPaths.DataDir, Path.Combine(AppPaths.Root, "programs"), AppPaths.IconDir, Path.Combine(AppPaths.Root, "tools") };
+        private static readonly string[] Written = { AppPaths.DataDir, Path.Combine(AppPaths.Root, "programs"), Path.Combine(AppPaths.Root, "icons"), Path.Combine(AppPaths.Root, "tools") };
         private readonly HashSet<string> _before = new HashSet<string>(Written.SelectMany(All));
         private readonly string _state = Path.Combine(AppPaths.DataDir, "installed-tools.json");
         private readonly string _stateText;
@@ -216,7 +216,7 @@ namespace ShortcutToolkit.Tests
 
                 string zip = Path.Combine(_t.Path, "pkg/other.zip");
                 Assert.Equal("ZIP 中缺少工具入口 exe。", Assert.Throws<InvalidDataException>(() => svc.PrepareAutoInstall(Tool("pkg/other.zip"), zip)).Message);
-                Assert.Empty(Directory.GetDirectories(Path.Combine(AppPaths.DataDir, "install-temp")).Where(d => !_before.Contains(d)));
+                Assert.All(Directory.GetDirectories(Path.Combine(AppPaths.DataDir, "install-temp")), d => Assert.Contains(d, _before));
             }
 
             SettingsService.Load().PlatformBaseUrl = "";

@@ -320,7 +320,7 @@ namespace ShortcutToolkit.Forms
         /// <summary>A small password prompt; null when cancelled.</summary>
         private string AskPassword(string title, string caption)
         {
-            using (var f = new HighDpiForm { Text = title, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, ClientSize = new Size(320, 110), BackColor = PageBackColor, ForeColor = TextColor })
+            using (var f = new HighDpiForm { Text = title, StartPosition = Visible ? FormStartPosition.CenterParent : FormStartPosition.CenterScreen, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, ClientSize = new Size(320, 110), BackColor = PageBackColor, ForeColor = TextColor })
             {
                 var box = new TextBox { Location = new Point(14, 38), Width = 292, UseSystemPasswordChar = true };
                 var ok = new Button { Text = "确定", DialogResult = DialogResult.OK, Location = new Point(136, 72), Size = new Size(80, 28) };
