@@ -44,6 +44,8 @@ namespace ShortcutToolkit.Tests
 
         private SyncForm NewForm()
         {
+            // The form's awaits must come back to this thread, which the test pumps.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var f = new SyncForm();
             _forms.Add(f);
             f.Show();
