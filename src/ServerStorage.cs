@@ -57,10 +57,7 @@ namespace ShortcutToolkit.Services
                 s.Password = EncPrefix + Encrypt(s.Password, key);
             }
             // 先写临时文件再替换，避免写入中途崩溃导致服务器清单损坏
-            string tmp = FilePath + ".tmp";
-            File.WriteAllText(tmp, JsonConvert.SerializeObject(copy, Formatting.Indented), Encoding.UTF8);
-            if (File.Exists(FilePath)) File.Replace(tmp, FilePath, null);
-            else File.Move(tmp, FilePath);
+            OnlinePlatformService.AtomicWrite(FilePath, JsonConvert.SerializeObject(copy, Formatting.Indented));
         }
 
         /// <summary>
