@@ -283,25 +283,24 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J6_F5ShowsListenerOnlineAndClosedPortOffline()
+        public void J6_FirstF5ShowsListenersOnlineAndClosedPortsOffline()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var closed = new TcpListener(IPAddress.Loopback, 0);
-            closed.Start();
-            int openPort = ((IPEndPoint)listener.LocalEndpoint).Port, closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
-            closed.Stop();
+            // Eight probes at once, more than the pool has threads here: every row must be right on the first F5.
+            var listeners = Enumerable.Range(0, 8).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToList();
+            listeners.ForEach(l => l.Start());
+            var ports = listeners.Select(l => ((IPEndPoint)l.LocalEndpoint).Port).ToList();
+            for (int i = 1; i < 8; i += 2) listeners[i].Stop();
             try
             {
-                Seed(Entry("ssh", "127.0.0.1", openPort), Entry("ssh", "127.0.0.1", closedPort));
+                Seed(ports.Select(p => Entry("ssh", "127.0.0.1", p)).ToArray());
                 var f = NewForm();
                 Key(f, Keys.F5);
                 var status = Get<Label>(f, "_statusLabel");
                 WaitWhile(() => !status.Text.StartsWith("在线检测完成"));
-                Assert.Equal("在线检测完成：在线 1 台，离线 1 台。", status.Text);
-                Assert.Equal(new[] { "在线", "离线" }, Get<ListView>(f, "_list").Items.Cast<ListViewItem>().Select(i => i.SubItems[8].Text));
+                Assert.Equal("在线检测完成：在线 4 台，离线 4 台。", status.Text);
+                Assert.Equal(Enumerable.Repeat(new[] { "在线", "离线" }, 4).SelectMany(x => x), Get<ListView>(f, "_list").Items.Cast<ListViewItem>().Select(i => i.SubItems[8].Text));
             }
-            finally { listener.Stop(); }
+            finally { listeners.ForEach(l => l.Stop()); }
         }
 
         [Fact]

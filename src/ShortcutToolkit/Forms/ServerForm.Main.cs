@@ -215,27 +215,30 @@ namespace ShortcutToolkit.Forms
 
         /// <summary>
         /// Probes every saved entry (not only the filtered rows) on its connect host and port,
-        /// all at once on pool threads; each probe gives up after 1.5 s.
+        /// all at once without blocking a thread; each probe gives up after 1.5 s.
         /// </summary>
         private async void RefreshOnlineAsync()
         {
             var targets = _servers.Select(s => new { Entry = s, Host = SelectHost(s), Port = s.Port ?? DefaultPort(s.Proto) }).ToList();
             if (targets.Count == 0) return;
             _statusLabel.Text = "正在检测 " + targets.Count + " 台服务器的在线状态…";
-            var results = await Task.WhenAll(targets.Select(t => Task.Run(() => Probe(t.Host, t.Port))));
+            var results = await Task.WhenAll(targets.Select(t => Probe(t.Host, t.Port)));
             if (IsDisposed) return;
             for (int i = 0; i < targets.Count; i++) _online[targets[i].Entry] = results[i];
             RefreshList();
             _statusLabel.Text = string.Format("在线检测完成：在线 {0} 台，离线 {1} 台。", results.Count(r => r), results.Count(r => !r));
         }
 
-        private static bool Probe(string host, int port)
+        private static async Task<bool> Probe(string host, int port)
         {
             if (Net35.IsWhite(host)) return false;
             try
             {
                 using (var c = new TcpClient())
-                    return c.ConnectAsync(host, port).Wait(1500) && c.Connected;
+                {
+                    var connect = c.ConnectAsync(host, port);
+                    return await Task.WhenAny(connect, Task.Delay(1500)) == connect && c.Connected;
+                }
             }
             catch { return false; }
         }
