@@ -24,7 +24,7 @@ namespace ShortcutToolkit.Services
         // 子目录类键：保留新区根目录名，按目录名兜底定位
         private static readonly string[] SubDirKeys = new[] { "EnvirPath", "ScriptDir", "ScriptPath", "LogPath", "LogDir", "ConfigPath", "UpdateDir", "ClientPath", "BackupPath", "脚本目录" };
         // 配置行：键 = 值
-        private static readonly System.Text.RegularExpressions.Regex IniKeyLine = new System.Text.RegularExpressions.Regex(@"(?im)^(\s*)([A-Za-z_\u4e00-\u9fa5][\w\.]*)(\s*[=:]\s*)([^\r\n]*)$");
+        private static readonly System.Text.RegularExpressions.Regex IniKeyLine = new System.Text.RegularExpressions.Regex(@"(?im)^(\s*)([A-Za-z_\u4e00-\u9fa5][\w\.]*)(\s*[=:]\s*)([^\r\n]*)");
 
         /// <summary>
         /// Outcome of a service call; Message holds the text shown to the user on success or

@@ -82,6 +82,17 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
+        public void J17_Run_RewritesPathKeysInCrlfConfigsToo()
+        {
+            _t.File("tpl/Mir200/!Setup.txt", "[Server]\r\nGameDirectory=E:\\MirOld\\\r\nDBPath=\"E:\\MirOld\\Mir200\\DB\\Hero.db\"\r\nHeroDBPath=F:\\Gone\\Gone.db\r\n");
+            _t.File("tpl/Mir200/DB/Hero.db", "db");
+            string tgt = Path.Combine(_t.Path, "out", "zone3");
+            Assert.True(KaiquService.Run(new KaiquJob { BaseDir = Tpl, ZoneName = "3区", TargetDir = tgt, LoginListPort = 8000, Engine = "GOM V1" }, null, _log.Add).Ok);
+            Assert.Equal("[Server]\r\nGameDirectory=" + tgt + "\\\r\nDBPath=\"" + tgt + "/Mir200/DB/Hero.db\"\r\nHeroDBPath=F:\\Gone\\Gone.db\r\n", File.ReadAllText(tgt + "/Mir200/!Setup.txt"));
+            Assert.Contains(_log, l => l.Contains("自检：1 处服务端路径键仍指向其他盘"));
+        }
+
+        [Fact]
         public void J17_RunBatch_FallsBackToGatePortThen7000_WarnsOnSamePortsAndLoopback_ExportsPlan()
         {
             MakeTemplate();

@@ -98,6 +98,7 @@ namespace ShortcutToolkit.Tests
             Assert.True(File.Exists(Out("z2") + "/Map/0.map"));
             Assert.False(File.GetAttributes(z1 + "/Mir200/Sqlite/ApexM2.db").HasFlag(FileAttributes.ReadOnly));
             Assert.Contains("[1区] 已修复 1 个数据库文件只读属性", _log);
+            Assert.DoesNotContain(_log, l => l.Contains("配置告警"));   // GameDirectory is already the zone folder when [GameConf] is patched
             Assert.Contains("AutoStartDelayTime=60", File.ReadAllText(Out("z2") + "/Config.ini"));
 
             string report = Directory.GetDirectories(Path.Combine(_t.Path, "out"), "开区报告_*").Single();
