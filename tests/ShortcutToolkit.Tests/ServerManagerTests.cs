@@ -28,6 +28,7 @@ namespace ShortcutToolkit.Tests
         private static string ServersJson { get { return Path.Combine(AppPaths.DataDir, "servers.json"); } }
         private readonly TempDir _tmp = new TempDir();
         private readonly List<Form> _forms = new List<Form>();
+        private readonly SynchronizationContext _context = SynchronizationContext.Current;
         private readonly Queue<Action<Form>> _steps = new Queue<Action<Form>>();
         private readonly HashSet<Form> _handled = new HashSet<Form>();
         /// <summary>Title and message of every dialog the driver saw, in order.</summary>
@@ -60,6 +61,7 @@ namespace ShortcutToolkit.Tests
         public void Dispose()
         {
             _driver.Dispose();
+            SynchronizationContext.SetSynchronizationContext(_context);
             foreach (var f in _forms) f.Dispose();
             Reset();
             _tmp.Dispose();
@@ -80,6 +82,7 @@ namespace ShortcutToolkit.Tests
             _forms.Add(f);
             f.Show();
             Application.DoEvents();
+            FormContext.Bind(f);
             return f;
         }
 

@@ -20,6 +20,7 @@ namespace ShortcutToolkit.Tests
         private static string Ini { get { return Path.Combine(AppPaths.DataDir, "sync-tool.ini"); } }
         private readonly TempDir _tmp = new TempDir();
         private readonly List<Form> _forms = new List<Form>();
+        private readonly SynchronizationContext _context = SynchronizationContext.Current;
 
         public SyncToolTests()
         {
@@ -37,6 +38,7 @@ namespace ShortcutToolkit.Tests
 
         public void Dispose()
         {
+            SynchronizationContext.SetSynchronizationContext(_context);
             foreach (var f in _forms) f.Dispose();
             File.Delete(Ini);
             _tmp.Dispose();
@@ -44,12 +46,11 @@ namespace ShortcutToolkit.Tests
 
         private SyncForm NewForm()
         {
-            // The form's awaits must come back to this thread, which the test pumps.
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var f = new SyncForm();
             _forms.Add(f);
             f.Show();
             Application.DoEvents();
+            FormContext.Bind(f);
             return f;
         }
 

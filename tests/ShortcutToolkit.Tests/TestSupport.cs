@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 // 多个测试共用 data\ 下的文件与静态设置缓存，不能并行。
@@ -34,6 +35,23 @@ namespace ShortcutToolkit.Tests
         }
 
         public void Dispose() { try { Directory.Delete(Path, true); } catch { } }
+    }
+
+    /// <summary>
+    /// 把窗体里 await 之后的代码送回创建窗体、由测试抽消息的线程。Mono 的
+    /// WindowsFormsSynchronizationContext 总投递到最先用它的那个线程上的控件，且每建一个控件都会再装一次。
+    /// </summary>
+    public sealed class FormContext : SynchronizationContext
+    {
+        private readonly Control _form;
+        private FormContext(Control form) { _form = form; }
+        public override void Post(SendOrPostCallback d, object state) { _form.BeginInvoke(d, state); }
+
+        public static void Bind(Control form)
+        {
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SetSynchronizationContext(new FormContext(form));
+        }
     }
 
     /// <summary>在 127.0.0.1 的空闲端口上把一个目录当静态站点提供（平台替身）。</summary>
