@@ -581,7 +581,7 @@ namespace ShortcutToolkit.Services
                     // trailing ";" comment. The section-less form further down stops at ";" and so
                     // keeps such comments.
                     string nb = Regex.Replace(body, @"(?im)^(\s*" + Regex.Escape(key) + @"\s*[=:]\s*)([^\r\n]*)", m2 => m2.Groups[1].Value + value);
-                    if (nb != body || Regex.IsMatch(body, @"(?im)^\s*" + Regex.Escape(key) + @"\s*[=:]")) return text.Substring(0, bodyStart) + nb + text.Substring(bodyEnd);
+                    if (Regex.IsMatch(body, @"(?im)^\s*" + Regex.Escape(key) + @"\s*[=:]")) return text.Substring(0, bodyStart) + nb + text.Substring(bodyEnd);
                     WarnPatch("[" + section + "] 区块里没有 " + key + " 这个键，未写入");
                     return text;
                 }
