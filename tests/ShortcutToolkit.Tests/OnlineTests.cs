@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -14,6 +13,7 @@ using ShortcutToolkit.Forms;
 using ShortcutToolkit.Models;
 using ShortcutToolkit.Services;
 using Xunit;
+using static ShortcutToolkit.Tests.UiTest;
 
 namespace ShortcutToolkit.Tests
 {
@@ -38,19 +38,6 @@ namespace ShortcutToolkit.Tests
             }
         }
 
-        private static object Call(object target, string name, params object[] args)
-        {
-            var type = target as Type ?? target.GetType();
-            var m = type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance);
-            return m.Invoke(target is Type ? null : target, args);
-        }
-
-        private static T Field<T>(object target, string name)
-        {
-            var f = target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
-            return (T)f.GetValue(target);
-        }
-
         /// <summary>Waits for a task on the calling thread, pumping WinForms messages (Mono keeps one message queue per thread).</summary>
         private static T Pump<T>(Task<T> task)
         {
@@ -65,7 +52,7 @@ namespace ShortcutToolkit.Tests
 
         private static string Const(string name)
         {
-            return (string)typeof(StandaloneOnlineService).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return Get<string>(typeof(StandaloneOnlineService), name);
         }
 
         private static OnlineAdDto Ad(int id, string placement = "marquee", DateTime? start = null, DateTime? end = null)
@@ -99,16 +86,16 @@ namespace ShortcutToolkit.Tests
             {
                 // No usable ads: the built-in notice and link.
                 Call(service, "ShowTextBanner", new List<OnlineAdDto> { new OnlineAdDto { Title = " " } });
-                var marquee = Field<MarqueeLabel>(service, "_adMarquee");
+                var marquee = Get<MarqueeLabel>(service, "_adMarquee");
                 Assert.Same(form, marquee.Parent.Parent);
                 Assert.Equal(Const("DefaultAdText"), marquee.MarqueeText);
-                Assert.Equal(Const("DefaultAdLink"), Field<string>(service, "_currentAdLink"));
+                Assert.Equal(Const("DefaultAdLink"), Get<string>(service, "_currentAdLink"));
 
                 var second = Ad(2);
                 second.Summary = "摘要";
                 Call(service, "ShowTextBanner", new List<OnlineAdDto> { Ad(1), second });
                 Assert.Equal("公告1", marquee.MarqueeText);
-                Assert.Equal("news/1.html", Field<string>(service, "_currentAdLink"));
+                Assert.Equal("news/1.html", Get<string>(service, "_currentAdLink"));
 
                 // Once the first text has scrolled past, the marquee and the click link move on together.
                 marquee.Speed = 100000;
@@ -116,11 +103,11 @@ namespace ShortcutToolkit.Tests
                 var until = DateTime.Now.AddSeconds(5);
                 while (marquee.CurrentIndex == 0 && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(5); }
                 Assert.Equal("公告2  ·  摘要", marquee.MarqueeText);
-                Assert.Equal("news/2.html", Field<string>(service, "_currentAdLink"));
+                Assert.Equal("news/2.html", Get<string>(service, "_currentAdLink"));
 
                 Call(service, "ShowDefaultAd");
                 Assert.Equal(Const("DefaultAdText"), marquee.MarqueeText);
-                Assert.Equal(Const("DefaultAdLink"), Field<string>(service, "_currentAdLink"));
+                Assert.Equal(Const("DefaultAdLink"), Get<string>(service, "_currentAdLink"));
             }
         }
 

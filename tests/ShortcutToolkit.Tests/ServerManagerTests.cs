@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json;
@@ -14,6 +12,7 @@ using ShortcutToolkit.Forms;
 using ShortcutToolkit.Models;
 using ShortcutToolkit.Services;
 using Xunit;
+using static ShortcutToolkit.Tests.UiTest;
 
 namespace ShortcutToolkit.Tests
 {
@@ -86,10 +85,6 @@ namespace ShortcutToolkit.Tests
             return f;
         }
 
-        private static T Get<T>(object o, string name) { return (T)o.GetType().GetField(name, Any).GetValue(o); }
-
-        private static object Call(object o, string name, params object[] args) { return o.GetType().GetMethod(name, Any).Invoke(o, args); }
-
         /// <summary>Queues the answers for the next dialogs, runs the action, then checks every step ran.</summary>
         private void Run(Action action, params Action<Form>[] steps)
         {
@@ -110,13 +105,6 @@ namespace ShortcutToolkit.Tests
         /// <summary>Raises KeyDown on a control as a key press would (the form sees it first through KeyPreview).</summary>
         private static void Key(Control c, Keys k) { typeof(Control).GetMethod("OnKeyDown", Any).Invoke(c, new object[] { new KeyEventArgs(k) }); }
 
-        private static void WaitWhile(Func<bool> busy)
-        {
-            var sw = Stopwatch.StartNew();
-            while (busy() && sw.ElapsedMilliseconds < 20000) { Application.DoEvents(); Thread.Sleep(10); }
-            Assert.False(busy(), "timed out");
-        }
-
         private static List<ServerEntry> Servers(ServerForm f) { return Get<List<ServerEntry>>(f, "_servers"); }
 
         private static string[] Rows(ServerForm f) { return Get<ListView>(f, "_list").Items.Cast<ListViewItem>().Select(i => string.Join(",", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).ToArray(); }
@@ -133,8 +121,6 @@ namespace ShortcutToolkit.Tests
         }
 
         private static void Seed(params ServerEntry[] entries) { ServerStorage.Save(entries.ToList()); }
-
-        private static string StubsDir([CallerFilePath] string me = "") { return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(me), "..", "..", "stubs")); }
 
         [Fact]
         public void J2_AddEditDeleteAreSavedEncryptedAndBackAfterRestart()

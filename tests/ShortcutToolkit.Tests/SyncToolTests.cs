@@ -1,16 +1,15 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using ShortcutToolkit.Forms;
 using ShortcutToolkit.Models;
 using ShortcutToolkit.Services;
 using Xunit;
+using static ShortcutToolkit.Tests.UiTest;
 
 namespace ShortcutToolkit.Tests
 {
@@ -52,28 +51,6 @@ namespace ShortcutToolkit.Tests
             Application.DoEvents();
             FormContext.Bind(f);
             return f;
-        }
-
-        private static T Get<T>(object o, string name)
-        {
-            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-        }
-
-        private static void Call(object o, string name)
-        {
-            o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, null);
-        }
-
-        private static string StubsDir([CallerFilePath] string me = "")
-        {
-            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(me), "..", "..", "stubs"));
-        }
-
-        private static void WaitWhile(Func<bool> busy)
-        {
-            var sw = Stopwatch.StartNew();
-            while (busy() && sw.ElapsedMilliseconds < 20000) { Application.DoEvents(); Thread.Sleep(10); }
-            Assert.False(busy(), "timed out");
         }
 
         private static void Search(SyncForm f, string root, string keyword)

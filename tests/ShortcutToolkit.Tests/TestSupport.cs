@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -35,6 +37,35 @@ namespace ShortcutToolkit.Tests
         }
 
         public void Dispose() { try { Directory.Delete(Path, true); } catch { } }
+    }
+
+    /// <summary>窗体与服务测试共用：按名字读私有字段、调私有方法（目标是 Type 时取静态成员），边抽消息边等。</summary>
+    public static class UiTest
+    {
+        private const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+
+        public static T Get<T>(object target, string name)
+        {
+            return (T)(target as Type ?? target.GetType()).GetField(name, Any).GetValue(target is Type ? null : target);
+        }
+
+        public static object Call(object target, string name, params object[] args)
+        {
+            return (target as Type ?? target.GetType()).GetMethod(name, Any).Invoke(target is Type ? null : target, args);
+        }
+
+        /// <summary>抽着 WinForms 消息等 busy 变假，最多 20 秒。</summary>
+        public static void WaitWhile(Func<bool> busy)
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            while (busy() && sw.ElapsedMilliseconds < 20000) { Application.DoEvents(); Thread.Sleep(10); }
+            Assert.False(busy(), "timed out");
+        }
+
+        public static string StubsDir([CallerFilePath] string me = "")
+        {
+            return System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(me), "..", "..", "stubs"));
+        }
     }
 
     /// <summary>
