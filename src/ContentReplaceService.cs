@@ -114,9 +114,9 @@ namespace ShortcutToolkit.Services
             return false;
         }
 
-        static void CollectFiles(string dir, ReplaceOptions opt, HashSet<string> extList, List<string> excludes, List<string> outFiles, List<string> skippedDirs)
+        static void CollectFiles(string dir, ReplaceOptions opt, HashSet<string> extList, List<string> excludes, List<string> outFiles, List<string> skippedDirs, List<string> warnings)
         {
-            // Any failure while listing a folder drops the rest of that subtree without a report.
+            // Any failure while listing a folder drops the rest of that subtree with a warning.
             // Files already added stay in the list.
             try
             {
@@ -141,10 +141,10 @@ namespace ShortcutToolkit.Services
                         continue;
                     }
                     if (opt.SkipMir && FileFilters.ShouldSkipDirectory(name, true)) continue;
-                    CollectFiles(sub, opt, extList, excludes, outFiles, skippedDirs);
+                    CollectFiles(sub, opt, extList, excludes, outFiles, skippedDirs, warnings);
                 }
             }
-            catch { }
+            catch (Exception ex) { warnings.Add("警告：读取目录失败，其中文件未处理: " + dir + " - " + ex.Message); }
         }
 
         /// <summary>
@@ -175,9 +175,9 @@ namespace ShortcutToolkit.Services
                     // warns; the run continues.
                     if (rule.Regex && rx.IsMatch(""))
                         r.Warnings.Add("警告：查找正则「" + Short(rule.Find, 40) + "」可匹配空串，会在文本每个位置产生空匹配，建议改用 .+ 或检查正则写法。");
-                    // The replacement goes through Regex.Replace even for literal rules, so
-                    // sequences like $1 or $$ are substitutions in every mode.
-                    regexes.Add((rx, rule.Replace ?? ""));
+                    // The replacement goes through Regex.Replace, so a literal rule escapes its $
+                    // and only regex rules treat $1 or $$ as substitutions.
+                    regexes.Add((rx, rule.Regex ? (rule.Replace ?? "") : (rule.Replace ?? "").Replace("$", "$$")));
                 }
                 catch (Exception ex) { r.FatalError = true; r.Report.Add("正则语法错误: " + rule.Find + " - " + ex.Message); return r; }
             }
@@ -191,7 +191,9 @@ namespace ShortcutToolkit.Services
             var files = new List<string>();
             var skippedDirs = new List<string>();
             foreach (var dir in SplitTokens(opt.Folders).Where(Directory.Exists))
-                CollectFiles(dir, opt, extList, excludes, files, skippedDirs);
+                CollectFiles(dir, opt, extList, excludes, files, skippedDirs, r.Warnings);
+            // A folder listed twice, or beside one of its subfolders, gives each file once.
+            files = files.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
             // A failed create is ignored here. Every snapshot write then fails, and those files
             // are left unmodified.
@@ -220,9 +222,8 @@ namespace ShortcutToolkit.Services
                         // output of earlier rules, so the total can differ from what the rules
                         // replace in sequence.
                         matches += CountMatches(rx, text, opt.MaxMatchPerFile, out capped);
-                        // Once capped, later rules are skipped for this file, but rules already
-                        // applied stay in replaced and can still be written.
-                        if (capped) { r.Warnings.Add("警告：文件匹配数超过上限，仅统计前 " + opt.MaxMatchPerFile + " 处: " + f); break; }
+                        // The cap limits counting only; the rule and later ones are still applied.
+                        if (capped) r.Warnings.Add("警告：文件匹配数超过上限，仅统计前 " + opt.MaxMatchPerFile + " 处: " + f);
                         if (rx.IsMatch(replaced))
                             replaced = rx.Replace(replaced, rep);
                     }

@@ -290,12 +290,12 @@ namespace ShortcutToolkit.Services
             {
                 try
                 {
-                    // The large icon handle is destroyed in finally after saving.
+                    // Both icon handles are destroyed in finally after saving.
                     using (Icon ico = Icon.FromHandle(large))
                     using (Bitmap b = ico.ToBitmap())
                     { b.Save(dst, System.Drawing.Imaging.ImageFormat.Png); return File.Exists(dst); }
                 }
-                finally { DestroyIcon(large); }
+                finally { DestroyIcon(large); DestroyIcon(small2); }
             }
 
             using (Icon icon = Icon.ExtractAssociatedIcon(file))

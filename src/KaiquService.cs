@@ -188,7 +188,9 @@ namespace ShortcutToolkit.Services
                 log?.Invoke("覆盖：先把原目录改名保留（复制成功后再删除）: " + job.TargetDir);
                 string kept;
                 // Renames rather than deletes; retired stays null when there was nothing to move.
-                ClearDirectory(job.TargetDir, out kept, log);
+                // A failed rename stops here, so the template is never copied over the old zone.
+                Result cleared = ClearDirectory(job.TargetDir, out kept, log);
+                if (!cleared.Ok) return Fail("原目录改名失败，未覆盖: " + cleared.Message);
                 retired = kept;
             }
             // 有效端口 = 用户填的「起始登录端口」（否则网关端口，再否则 7000 默认），统一用它做映射与覆盖。
@@ -386,6 +388,7 @@ namespace ShortcutToolkit.Services
                     killed++;
                 }
                 catch { }
+                finally { p.Dispose(); }
             }
             // Ok is true even when nothing matched; only a blank, invalid or missing directory
             // fails.
@@ -471,12 +474,12 @@ namespace ShortcutToolkit.Services
                 string target = MapPath(file, src, dst);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 bool done2 = false;
-                // 非配置文件走 NTFS 硬链接：同卷省空间且开区快；失败时退回普通复制。
-                // 配置文件必须真拷贝，下一步要改它。
-                if (hardLinkResources && !KaiquPortService.IsConfigExt(Path.GetExtension(file)))
+                // 只读的资源文件（地图、素材、声音等）走 NTFS 硬链接：同卷省空间且开区快；失败时退回普通复制。
+                // 配置文件下一步要改、数据库等运行中会写，都必须真拷贝，不能与模板和别的区共用。
+                if (hardLinkResources && LfKaiquService.SkipResourceExts.Contains(Path.GetExtension(file)))
                 {
                     // CreateHardLink returns false across volumes or on non-NTFS targets; the file
-                    // is then copied, and "copied" counts those fallbacks as well as config files.
+                    // is then copied, and "copied" counts those fallbacks as well as every other file.
                     try { done2 = CreateHardLink(target, file, IntPtr.Zero); }
                     catch { done2 = false; }
                     if (done2) { linked++; done++; }
@@ -488,7 +491,7 @@ namespace ShortcutToolkit.Services
                 if (done % 100 == 0 || done == total)
                     if (progress != null) progress(done, total, "复制");
             }
-            if (log != null) log(String.Format("复制 {0} 个（配置），硬链接 {1} 个（资源）", copied, linked));
+            if (log != null) log(String.Format("复制 {0} 个（配置与数据），硬链接 {1} 个（资源）", copied, linked));
             return copied + linked;
         }
 
@@ -565,9 +568,9 @@ namespace ShortcutToolkit.Services
                         report.Modified++;
                         if ((report.Modified % 100) == 0) log?.Invoke(String.Format("已修改配置 {0} 个…", report.Modified));
                     }
-                    if ((done % 50) == 0 || done == total) progress?.Invoke(done, total, "修改配置");
                 }
-                catch (Exception ex) { done++; log?.Invoke("配置跳过: " + file + " - " + ex.Message); }
+                catch (Exception ex) { log?.Invoke("配置跳过: " + file + " - " + ex.Message); }
+                if ((done % 50) == 0 || done == total) progress?.Invoke(done, total, "修改配置");
             }
             return report;
         }

@@ -121,9 +121,9 @@ namespace ShortcutToolkit.Services
                 if (log != null) log.Invoke("覆盖：先把原目录改名保留（复制成功后再删除）: " + job.TargetDir);
                 string clearedOldLocal;
                 // The existing folder is renamed rather than deleted, so a failed copy can still
-                // get it back. The result is not checked: if the rename fails, clearedOld stays
-                // null and the copy writes into the existing folder.
-                ClearDirectory(job.TargetDir, out clearedOldLocal, log);
+                // get it back. If the rename fails, nothing is copied into the existing folder.
+                Result cleared = ClearDirectory(job.TargetDir, out clearedOldLocal, log);
+                if (!cleared.Ok) return Fail("原目录改名失败，未覆盖: " + cleared.Message);
                 clearedOld = clearedOldLocal;
             }
 
@@ -181,7 +181,7 @@ namespace ShortcutToolkit.Services
             }
         }
 
-        static readonly HashSet<string> SkipResourceExts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        internal static readonly HashSet<string> SkipResourceExts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             ".pak", ".wzl", ".wzx", ".wav", ".mp3", ".map", ".bmp", ".jpg", ".jpeg", ".png", ".gif", ".ico",
             ".avi", ".mp4", ".zip", ".rar", ".7z"
@@ -509,13 +509,11 @@ namespace ShortcutToolkit.Services
             sb.AppendLine("规则：AutoStartDelayTime 按区号递增，错开 DBServer/LoginSrv/M2Server 等组件启动时间。");
             sb.AppendLine();
             sb.AppendLine(string.Format("{0,-14}{1,-14}{2}", "区名", "建议延时(秒)", "建议启动时刻"));
-            int cum = 0;
             foreach (LfZonePlan p in plans)
             {
-                // The start time is the running total of the delays. Delays of 0, 30 and 60 give
-                // start times of 0, 30 and 90 seconds.
-                cum += p.AutoStartDelay;
-                sb.AppendLine(string.Format("{0,-14}{1,-14}{2}秒后（第{3}批）", p.ZoneName, p.AutoStartDelay, cum, p.Index + 1));
+                // Each zone's AutoStartDelayTime already grows with its index and counts from the
+                // start, so delays of 0, 60 and 120 give start times of 0, 60 and 120 seconds.
+                sb.AppendLine(string.Format("{0,-14}{1,-14}{2}秒后（第{3}批）", p.ZoneName, p.AutoStartDelay, p.AutoStartDelay, p.Index + 1));
             }
             sb.AppendLine();
             sb.AppendLine("注意：数据库文件复制完成后请预留 20 秒文件释放缓冲再启动 M2；");

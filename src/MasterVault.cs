@@ -2,6 +2,7 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
+using ShortcutToolkit.Models;
 
 namespace ShortcutToolkit.Services
 {
@@ -60,7 +61,7 @@ namespace ShortcutToolkit.Services
                 _sessionKey = ServerStorage.GetMachineKey();
                 return true;
             }
-            if (SettingsService.HashPassword(password) != settings.MasterPasswordHash)
+            if (!CheckPassword(password, settings))
                 return false;
             // The key comes from the password and the stored salt, not from the stored hash.
             _sessionKey = DeriveKey(password, settings.MasterPasswordSalt ?? "");
@@ -78,7 +79,7 @@ namespace ShortcutToolkit.Services
             var settings = SettingsService.Load();
             if (!string.IsNullOrEmpty(settings.MasterPasswordHash))
             {
-                if (string.IsNullOrEmpty(oldPwd) || SettingsService.HashPassword(oldPwd) != settings.MasterPasswordHash)
+                if (string.IsNullOrEmpty(oldPwd) || !CheckPassword(oldPwd, settings))
                     return false;
             }
 
@@ -89,7 +90,7 @@ namespace ShortcutToolkit.Services
             // A fresh salt on every change, so setting the same password again still gives a
             // different key.
             settings.MasterPasswordSalt = Guid.NewGuid().ToString("N");
-            settings.MasterPasswordHash = SettingsService.HashPassword(newPwd);
+            settings.MasterPasswordHash = SettingsService.HashPassword(newPwd, settings.MasterPasswordSalt);
             SettingsService.Save(settings);
             // 主密码一经设置,会话就以它加密 —— 不能留机器密钥
             _sessionKey = DeriveKey(newPwd, settings.MasterPasswordSalt);
@@ -104,7 +105,7 @@ namespace ShortcutToolkit.Services
             // Throws instead of returning false, unlike SetMasterPassword. With no master password
             // set, any currentPwd passes.
             var settings = SettingsService.Load();
-            if (!string.IsNullOrEmpty(settings.MasterPasswordHash) && SettingsService.HashPassword(currentPwd) != settings.MasterPasswordHash)
+            if (!string.IsNullOrEmpty(settings.MasterPasswordHash) && !CheckPassword(currentPwd, settings))
                 throw new InvalidOperationException("主密码不正确");
             // 同理:先解密,再换回机器密钥重新加密落盘
             var entries = ServerStorage.Load();
@@ -129,6 +130,20 @@ namespace ShortcutToolkit.Services
 
         /// <summary>Key used to encrypt server passwords while session is unlocked.</summary>
         public static byte[] GetActiveKey() => _sessionKey ?? ServerStorage.GetMachineKey();
+
+        /// <summary>
+        /// Compares with the salted hash. A settings file from before the salted hash holds the
+        /// unsalted one: a match there is accepted once and the salted hash saved in its place.
+        /// </summary>
+        private static bool CheckPassword(string password, AppSettings settings)
+        {
+            string salted = SettingsService.HashPassword(password, settings.MasterPasswordSalt);
+            if (salted == settings.MasterPasswordHash) return true;
+            if (SettingsService.HashPassword(password) != settings.MasterPasswordHash) return false;
+            settings.MasterPasswordHash = salted;
+            SettingsService.Save(settings);
+            return true;
+        }
 
         /// <summary>
         /// Iterations, salt encoding and the 32-byte length must stay fixed, or stored entries can

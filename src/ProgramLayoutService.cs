@@ -36,7 +36,7 @@ namespace ShortcutToolkit.Services
         {
             if (db.ProgramOverrides == null)
                 db.ProgramOverrides = new List<ProgramItemOverride>();
-            var hit = Find(db, id);
+            var hit = Find(db, id?.Trim());
             if (hit != null) return hit;
             var o = new ProgramItemOverride { Id = (id ?? "").Trim() };
             db.ProgramOverrides.Add(o);
@@ -151,7 +151,7 @@ namespace ShortcutToolkit.Services
             foreach (var it in items.Where(i => HasSort(map, i)).OrderBy(i => map[i.Id].Sort.Value).ToList())
                 it.Order = next++;
 
-            foreach (var it in items.Where(i => !HasSort(map, i)))
+            foreach (var it in items.Where(i => i != null && !HasSort(map, i)))
                 it.Order = next++;
         }
 

@@ -54,12 +54,15 @@ namespace ShortcutToolkit.Services
         private static readonly object Gate = new object();
         private static List<ProgramLocalBinding> _cache;
         private static DateTime _cacheStamp = DateTime.MinValue;
+        /// <summary>The store exists but could not be read and no list was loaded before; Save keeps a copy of it.</summary>
+        private static bool _storeUnread;
 
         private static string StorePath => Net35.Combine(AppPaths.DataDir, StoreFileName);
 
         /// <summary>
         /// Returns the shared cached list. Callers that change it copy it first with ToList. A
-        /// missing file resets the cache. A read or parse error keeps the last loaded list.
+        /// missing file resets the cache. A read or parse error keeps the last loaded list, or an
+        /// empty one when none was loaded yet.
         /// </summary>
         public static List<ProgramLocalBinding> All()
         {
@@ -72,6 +75,7 @@ namespace ShortcutToolkit.Services
                     {
                         _cache = new List<ProgramLocalBinding>();
                         _cacheStamp = DateTime.MinValue;
+                        _storeUnread = false;
                         return _cache;
                     }
                     var stamp = File.GetLastWriteTimeUtc(p);
@@ -83,16 +87,19 @@ namespace ShortcutToolkit.Services
                     _cache = JsonConvert.DeserializeObject<ProgramLocalBindingFile>(json)?.Items
                              ?? new List<ProgramLocalBinding>();
                     _cacheStamp = stamp;
+                    _storeUnread = false;
                     return _cache;
                 }
                 catch
                 {
+                    if (_cache == null) _storeUnread = true;
                     return _cache ?? (_cache = new List<ProgramLocalBinding>());
                 }
             }
         }
 
-        private static void Save(List<ProgramLocalBinding> items)
+        /// <summary>False when nothing was written.</summary>
+        private static bool Save(List<ProgramLocalBinding> items)
         {
             lock (Gate)
             {
@@ -101,16 +108,21 @@ namespace ShortcutToolkit.Services
                     Directory.CreateDirectory(AppPaths.DataDir);
                     string json = JsonConvert.SerializeObject(
                         new ProgramLocalBindingFile { Items = items }, Formatting.Indented);
+                    // A store that could not be read is kept as .bak before it is overwritten.
+                    if (_storeUnread) File.Copy(StorePath, StorePath + ".bak", true);
                     // If the write throws, the cache is left as it was. Reading the stamp back
                     // afterwards stops the next All from re-reading this same write.
                     File.WriteAllText(StorePath, json, new UTF8Encoding(false));
+                    _storeUnread = false;
                     _cache = items;
                     _cacheStamp = File.Exists(StorePath)
                         ? File.GetLastWriteTimeUtc(StorePath)
                         : DateTime.MinValue;
+                    return true;
                 }
                 catch
                 {
+                    return false;
                 }
             }
         }
@@ -168,13 +180,13 @@ namespace ShortcutToolkit.Services
                 Source = source ?? "",
                 At = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
             });
-            Save(list);
-            return true;
+            return Save(list);
         }
 
         /// <summary>
         /// Replaces any binding with an "off" record instead of deleting it, so ResolveLocal will
-        /// not scan and rebind automatically. Returns true only if a real path was bound.
+        /// not scan and rebind automatically. Returns true only if a real path was bound and the
+        /// change was saved.
         /// </summary>
         public static bool Unbind(OnlineSoftwareDto s)
         {
@@ -191,8 +203,7 @@ namespace ShortcutToolkit.Services
                 Source = "off",
                 At = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
             });
-            Save(list);
-            return had;
+            return Save(list) && had;
         }
 
         /// <summary>一键安装解析该软件的本机路径：绑定 → 自动发现。</summary>

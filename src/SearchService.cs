@@ -177,7 +177,9 @@ namespace ShortcutToolkit.Services
                     var batch = new List<SearchHit>();
                     while (pendingHits.TryDequeue(out var h))
                         batch.Add(h);
-                    Interlocked.Exchange(ref pendingCount, 0);
+                    // Only the drained hits are taken off the count, so a hit queued meanwhile
+                    // keeps it above zero for the next flush.
+                    Interlocked.Add(ref pendingCount, -batch.Count);
                     lastFlush = Environment.TickCount;
 
                     // Called while holding flushLock, so batches arrive one at a time and in queue
@@ -369,13 +371,14 @@ namespace ShortcutToolkit.Services
                     // 2,097,152 bytes.
                     if (fi.Length > opts.MaxContentSearchKb * 1024L) return null;
                     // Binary detection looks at the first 4096 bytes only, and the encoding is
-                    // guessed from the first 65536.
-                    if (TextEncodingService.IsLikelyBinary(full, 4096)) return null;
+                    // guessed from the first 65536. Contents are read through fi, which holds the
+                    // \\?\ form when the plain path was too long.
+                    if (TextEncodingService.IsLikelyBinary(fi.FullName, 4096)) return null;
 
                     try
                     {
-                        var enc = TextEncodingService.DetectEncodingHead(full, 65536);
-                        using (var sr = new StreamReader(full, enc))
+                        var enc = TextEncodingService.DetectEncodingHead(fi.FullName, 65536);
+                        using (var sr = new StreamReader(fi.FullName, enc))
                         {
                             string line;
                             int lineNo = 0;

@@ -43,7 +43,8 @@ namespace ShortcutToolkit.Services
 
         /// <summary>
         /// Deterministic: the same input always gives the same 44-character Base64 string of 32
-        /// bytes; null is hashed as an empty string.
+        /// bytes; null is hashed as an empty string. The unsalted form that older settings files
+        /// hold; new hashes come from HashPassword(password, salt).
         /// </summary>
         public static string HashPassword(string password)
         {
@@ -52,6 +53,18 @@ namespace ShortcutToolkit.Services
                 var bytes = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(password ?? ""));
                 return Convert.ToBase64String(bytes);
             }
+        }
+
+        /// <summary>
+        /// Salted PBKDF2-SHA256, 120 000 rounds, as a 44-character Base64 string of 32 bytes. The
+        /// salt is prefixed, so the hash never equals the key MasterVault derives from the same
+        /// password and salt.
+        /// </summary>
+        public static string HashPassword(string password, string salt)
+        {
+            var saltBytes = System.Text.Encoding.UTF8.GetBytes("password-hash:" + salt);
+            using (var derive = new System.Security.Cryptography.Rfc2898DeriveBytes(password ?? "", saltBytes, 120_000, System.Security.Cryptography.HashAlgorithmName.SHA256))
+                return Convert.ToBase64String(derive.GetBytes(32));
         }
     }
 }

@@ -30,7 +30,7 @@ namespace ShortcutToolkit.Services
                 // 结果整台机器上的工具会永久无法启动(误报"已在运行")。
                 try
                 {
-                    int pid;
+                    int pid = 0;
                     // The lock file holds the PID of the instance that wrote it. A PID equal to
                     // our own skips the check.
                     if (File.Exists(AppPaths.LockFile) &&
@@ -43,7 +43,8 @@ namespace ShortcutToolkit.Services
                         {
                             // 前一个实例已经不在了 —— 清掉陈旧锁,接着启动
                             File.Delete(AppPaths.LockFile);
-                            _mutex?.ReleaseMutex();
+                            // Only a mutex this thread created is owned and can be released.
+                            if (createdNew) _mutex?.ReleaseMutex();
                             _mutex?.Close();
                             // If the name still exists on the retry, another holder remains and
                             // startup is refused.
@@ -55,6 +56,9 @@ namespace ShortcutToolkit.Services
                             return false;   // 确实还有另一个实例在跑
                         }
                     }
+                    // A missing, empty or unreadable lock file leaves pid 0: another holder of
+                    // the mutex is then taken as a running instance.
+                    else if (!createdNew && pid != Process.GetCurrentProcess().Id) return false;
                 }
                 catch { return false; }
             }

@@ -49,8 +49,8 @@ public sealed class ToolPackageService
             targetDir = Path.GetDirectoryName(full)!;
             if (!Path.GetFullPath(targetDir + Path.DirectorySeparatorChar).StartsWith(toolsRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("目标目录不在 tools 内。");
 
-            // 自身位于 tools 下且与目标入口不同：返回自身路径
-            if (isSelf && !string.Equals(shell, full, StringComparison.OrdinalIgnoreCase) && File.Exists(shell))
+            // 自身位于该工具的目录下且与目标入口不同：返回自身路径；别的工具仍用它自己的入口
+            if (isSelf && IsPathUnder(shell, targetDir) && !string.Equals(shell, full, StringComparison.OrdinalIgnoreCase) && File.Exists(shell))
                 return shell;
             return full;
         }

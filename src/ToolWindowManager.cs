@@ -26,6 +26,6 @@ public static class ToolWindowManager
             form.Dispose();
         };
         Open[key] = form;
-        form.Show();
+        form.Show(owner);
     }
 }

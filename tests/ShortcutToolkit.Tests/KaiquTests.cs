@@ -79,6 +79,19 @@ namespace ShortcutToolkit.Tests
             Assert.False(File.Exists(tgt + "/stale.txt"));
             Assert.Equal(new[] { tgt }, Directory.GetDirectories(Path.GetDirectoryName(tgt)));
             Assert.Contains(_log, l => l.StartsWith("已删除改名保留的旧目录: zone2.old-"));
+
+            // 原目录改不了名（改名的位置被占）：不覆盖，旧区原样留着
+            File.WriteAllText(tgt + "/stale.txt", "old");
+            BlockRename(tgt);
+            Assert.StartsWith("原目录改名失败，未覆盖", KaiquService.Run(job, null, _log.Add).Message);
+            Assert.True(File.Exists(tgt + "/stale.txt"));
+        }
+
+        /// <summary>Puts files where ClearDirectory renames a folder for the next minute.</summary>
+        public static void BlockRename(string dir)
+        {
+            var now = DateTime.Now;
+            for (int s = 0; s < 60; s++) File.WriteAllText(dir + ".old-" + now.AddSeconds(s).ToString("yyyyMMddHHmmss"), "");
         }
 
         [Fact]

@@ -108,7 +108,7 @@ namespace ShortcutToolkit.Tests
             foreach (var line in new[] { "[通过] 全部端口无重复分配", "[通过] 每区数据库独立", "[通过] AutoStartDelayTime 多区错开（10s, 60s）", "[通过] 全部文件路径已替换", "[注意] 3 处 127.0.0.1 未替换" })
                 Assert.Contains(line, check);
             Assert.Equal("LF 完成 2/2 个区；报告目录: " + report, r.Message);
-            Assert.Contains(string.Format("{0,-14}{1,-14}{2}秒后（第{3}批）", "2区", 60, 70, 2), File.ReadAllText(Path.Combine(report, "启动延时配置建议.txt")));
+            Assert.Contains(string.Format("{0,-14}{1,-14}{2}秒后（第{3}批）", "2区", 60, 60, 2), File.ReadAllText(Path.Combine(report, "启动延时配置建议.txt")));
         }
 
         [Fact]
@@ -136,6 +136,10 @@ namespace ShortcutToolkit.Tests
             Assert.True(LfKaiquService.RunBatch(jobs.Take(1).ToList(), new[] { plan }, Tpl, true).Ok);
             Assert.False(File.Exists(Out("a") + "/old.txt"));
             Assert.Empty(Directory.GetDirectories(Path.Combine(_t.Path, "out"), "*.old-*"));
+
+            KaiquTests.BlockRename(Out("a"));
+            Assert.False(LfKaiquService.RunBatch(jobs.Take(1).ToList(), new[] { plan }, Tpl, true, _log.Add).Ok);
+            Assert.Contains(_log, l => l.StartsWith("失败: 原目录改名失败，未覆盖"));
         }
     }
 }

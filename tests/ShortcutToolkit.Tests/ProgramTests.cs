@@ -27,6 +27,7 @@ namespace ShortcutToolkit.Tests
         public void Dispose()
         {
             if (_oldStore != null) File.WriteAllText(_store, _oldStore); else if (File.Exists(_store)) File.Delete(_store);
+            File.Delete(_store + ".bak");
             if (Directory.Exists(Path.Combine(_programs, "svc1-bar"))) Directory.Delete(Path.Combine(_programs, "svc1-bar"), true);
             if (!_hadPrograms && Directory.Exists(_programs)) Directory.Delete(_programs, true);
             ProgramLocatorService.Invalidate();
@@ -89,6 +90,11 @@ namespace ShortcutToolkit.Tests
             ProgramLayoutService.Apply(items, new[] { new ProgramItemOverride { Id = "k", Name = "one" }, new ProgramItemOverride { Id = "K", Name = "two" } });
             Assert.Equal("two", items[0].Name);
             Assert.True(items[0].Pinned);
+
+            // 列表里的 null 在排序时也跳过
+            items = new List<ShortcutItem> { null, new ShortcutItem { Id = "k", Order = 5 } };
+            ProgramLayoutService.Apply(items, db.ProgramOverrides);
+            Assert.Equal(0, items[1].Order);
         }
 
         private static OnlineSoftwareDto Foo => new OnlineSoftwareDto { Id = 9001, Slug = "svc1-foo", Name = "FooTool 绿色版" };
@@ -130,6 +136,12 @@ namespace ShortcutToolkit.Tests
                 File.Delete(barExe);
                 Assert.Null(ProgramLocatorService.BoundPath(Bar));
                 Assert.DoesNotContain(ProgramLocatorService.All(), b => b.Id == 9002);
+
+                // 绑定文件读不出时再绑定：旧文件留作 .bak，不被新列表盖掉
+                File.WriteAllText(_store, "{\"Items\":[{\"id\":9002,");
+                ProgramLocatorService.Invalidate();
+                Assert.True(ProgramLocatorService.Bind(Foo, exe, "manual"));
+                Assert.Equal("{\"Items\":[{\"id\":9002,", File.ReadAllText(_store + ".bak"));
             }
         }
 

@@ -189,6 +189,7 @@ namespace ShortcutToolkit.Tests
                 capped.MaxMatchPerFile = 2;
                 capped.Backup = false;
                 Assert.Contains(ReplaceEngine.Run(capped).Warnings, w => w.Contains("仅统计前 2 处"));
+                Assert.Equal("Cat y ConCat", Read(f));   // 上限只限计数，规则照样替换
             }
         }
 

@@ -386,6 +386,7 @@ namespace ShortcutToolkit.Tests
             Seed(Entry("rdp", "10.0.0.1", pwd: "一号"), Entry("ssh", "10.0.0.2", pwd: ""));
             string machine = File.ReadAllText(ServersJson);
             Assert.True(MasterVault.SetMasterPassword(null, "k1k1"));
+            Assert.NotEqual(SettingsService.HashPassword("k1k1"), SettingsService.Load().MasterPasswordHash);   // salted, not plain SHA-256
             string underK1 = File.ReadAllText(ServersJson);
             Assert.NotEqual(machine, underK1);
             Assert.Equal("一号", ServerStorage.Load()[0].Password);
@@ -408,6 +409,14 @@ namespace ShortcutToolkit.Tests
             Assert.Throws<InvalidOperationException>(() => MasterVault.ClearMasterPassword("bad!"));
             MasterVault.ClearMasterPassword("k2k2");
             Assert.Equal("一号", ServerStorage.Load()[0].Password);
+
+            // A settings file from before the salted hash still unlocks, and then holds the salted hash.
+            var old = SettingsService.Load();
+            old.MasterPasswordSalt = "salt-from-an-old-file";
+            old.MasterPasswordHash = SettingsService.HashPassword("k3k3");
+            SettingsService.Save(old);
+            Assert.True(MasterVault.TryUnlock("k3k3"));
+            Assert.Equal(SettingsService.HashPassword("k3k3", old.MasterPasswordSalt), SettingsService.Load().MasterPasswordHash);
         }
     }
 }

@@ -197,12 +197,22 @@ namespace ShortcutToolkit.Tests
                     File.WriteAllText(lockFile, me.ToString());
                     SingleInstanceService.Release();
                     Assert.False(File.Exists(lockFile));
+
+                    // 互斥体被另一实例持有、锁文件却没有或读不出：同样拒绝
+                    using (new Mutex(false, "Global\\CalvotoShortcutToolkit_v1"))
+                    {
+                        Assert.False(SingleInstanceService.TryAcquire());
+                        File.WriteAllText(lockFile, "");
+                        Assert.False(SingleInstanceService.TryAcquire());
+                    }
                 }
                 finally
                 {
                     live.Kill();
                     live.WaitForExit();
                     if (File.Exists(lockFile)) File.Delete(lockFile);
+                    ((Mutex)field.GetValue(null))?.Close();
+                    field.SetValue(null, null);
                 }
             }
         }

@@ -160,6 +160,41 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
+        public void J11_ClosingTheWindowStopsTheSyncAndShowsNoResult()
+        {
+            var f = NewForm();
+            Search(f, _tmp.Path, "二");
+            Call(f, "SetVisible", true);
+            for (int i = 0; i < 2000; i++) _tmp.File("many/" + i + ".txt", "x");
+            Get<TextBox>(f, "_opPaths").Text = Path.Combine(_tmp.Path, "many");
+            // The sync's awaits come back through another window, which outlives f.
+            var host = new Form();
+            _forms.Add(host);
+            host.Show();
+            FormContext.Bind(host);
+
+            var boxes = new List<string>();
+            using (var t = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                // Answers the confirm, then closes the window while the copy runs.
+                t.Tick += (_, __) =>
+                {
+                    foreach (Form d in Application.OpenForms.Cast<Form>().Where(x => x != f && x != host && x.Visible).ToList())
+                    {
+                        boxes.Add(d.Text);
+                        d.DialogResult = DialogResult.Yes;
+                    }
+                    if (Get<bool>(f, "_syncing") && !f.IsDisposed) f.Close();
+                };
+                t.Start();
+                Call(f, "DoSync");
+                WaitWhile(() => Get<bool>(f, "_syncing"));
+            }
+            Assert.Equal(new[] { "确认同步" }, boxes);
+            Assert.True(Directory.GetFiles(Path.Combine(_tmp.Path, "二区", "many")).Length < 2000);
+        }
+
+        [Fact]
         public void SyncCountsSkipsFailuresAndCancel()
         {
             string z1 = _tmp.Dir("z1"), z2 = _tmp.Dir("z2");

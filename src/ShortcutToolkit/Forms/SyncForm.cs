@@ -71,6 +71,8 @@ namespace ShortcutToolkit.Forms
             };
 
             FormClosing += (_, __) => SaveConfig();
+            // A sync still running stops at its next file once the window is closed.
+            FormClosed += (_, __) => _cancelSync = true;
 
             AllowDrop = true;
             DragEnter += OnDragEnter;
@@ -633,7 +635,7 @@ namespace ShortcutToolkit.Forms
                 // Full bar when anything was found, empty otherwise.
                 _progress.Value = _zoneList.Count > 0 ? 100 : 0;
             }
-            catch (Exception ex) { SetStatus("搜索出错：" + ex.Message, AntdTheme.PrimaryActive); }
+            catch (Exception ex) { _zoneList = new List<ZoneEntry>(); UpdateCount(); SetStatus("搜索出错：" + ex.Message, AntdTheme.PrimaryActive); }
             finally { _searching = false; _btnSearch.Enabled = true; _btnSearch.Text = "开始搜索"; }
         }
 
@@ -688,6 +690,8 @@ namespace ShortcutToolkit.Forms
                         catch { /* 关闭窗口中 */ }
                     },
                     () => _cancelSync));
+                // A closed window shows nothing more.
+                if (IsDisposed) return;
                 // Filled after the service returns, even when cancelled.
                 _progress.Value = _progress.Maximum;
                 // Wording follows the flag, so an interrupt clicked after the last copy still
@@ -696,7 +700,7 @@ namespace ShortcutToolkit.Forms
                 SetStatus(tail, report.Failed > 0 ? AntdTheme.PrimaryActive : AntdTheme.TextSecondary);
                 MessageBox.Show(this, tail, "同步工具", MessageBoxButtons.OK, report.Failed > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
             }
-            catch (Exception ex) { SetStatus("同步出错：" + ex.Message, AntdTheme.PrimaryActive); MessageBox.Show(this, "同步出错：" + ex.Message, "同步工具", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+            catch (Exception ex) { if (IsDisposed) return; SetStatus("同步出错：" + ex.Message, AntdTheme.PrimaryActive); MessageBox.Show(this, "同步出错：" + ex.Message, "同步工具", MessageBoxButtons.OK, MessageBoxIcon.Error); }
             finally { _syncing = false; _btnSync.Enabled = true; _btnSync.Text = "开始同步"; }
         }
 

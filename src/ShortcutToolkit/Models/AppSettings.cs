@@ -5,7 +5,7 @@ namespace ShortcutToolkit.Models
     {
         /// <summary>复制的敏感信息多少秒后清空剪贴板；0 或以下不清空。</summary>
         public int ClipboardClearSeconds { get; set; } = 60;
-        /// <summary>主密码的 SHA-256（Base64）；空表示未设主密码。</summary>
+        /// <summary>主密码的加盐 PBKDF2 哈希（Base64，旧版文件为 SHA-256）；空表示未设主密码。</summary>
         public string MasterPasswordHash { get; set; }
         public string MasterPasswordSalt { get; set; }
         /// <summary>空闲多少分钟自动锁定；0 或以下按 15 分钟。</summary>
