@@ -165,7 +165,7 @@ namespace ShortcutToolkit.Tests
             var f = NewForm();
             Search(f, _tmp.Path, "二");
             Call(f, "SetVisible", true);
-            for (int i = 0; i < 2000; i++) _tmp.File("many/" + i + ".txt", "x");
+            for (int i = 0; i < 1000; i++) _tmp.File("many/" + i + ".txt", "x");
             Get<TextBox>(f, "_opPaths").Text = Path.Combine(_tmp.Path, "many");
             // The sync's awaits come back through another window, which outlives f.
             var host = new Form();
@@ -174,7 +174,7 @@ namespace ShortcutToolkit.Tests
             FormContext.Bind(host);
 
             var boxes = new List<string>();
-            using (var t = new System.Windows.Forms.Timer { Interval = 100 })
+            using (var t = new System.Windows.Forms.Timer { Interval = 10 })
             {
                 // Answers the confirm, then closes the window while the copy runs.
                 t.Tick += (_, __) =>
@@ -191,7 +191,7 @@ namespace ShortcutToolkit.Tests
                 WaitWhile(() => Get<bool>(f, "_syncing"));
             }
             Assert.Equal(new[] { "确认同步" }, boxes);
-            Assert.True(Directory.GetFiles(Path.Combine(_tmp.Path, "二区", "many")).Length < 2000);
+            Assert.True(Directory.GetFiles(Path.Combine(_tmp.Path, "二区", "many")).Length < 1000);
         }
 
         [Fact]
