@@ -193,11 +193,11 @@ namespace ShortcutToolkit.Services
                     catch { }
                 }
             }
-            string ip = GetIconPath(originalPath);
-            if (!string.IsNullOrEmpty(ip) && File.Exists(ip))
+            string iconPath = GetIconPath(originalPath);
+            if (!string.IsNullOrEmpty(iconPath) && File.Exists(iconPath))
             {
                 try
-                { using (var img = Image.FromFile(ip)) return new Bitmap(img, new Size(size, size)); }
+                { using (var img = Image.FromFile(iconPath)) return new Bitmap(img, new Size(size, size)); }
                 catch { }
             }
             return null;
@@ -225,7 +225,7 @@ namespace ShortcutToolkit.Services
                     System.Reflection.BindingFlags.GetProperty) as string ?? "";
 
                 // 解析 IconLocation，格式通常为 "路径,索引"
-                string samePath = "";
+                string iconFile = "";
                 int idx = 0;
                 // A bare ",0" carries no path and is treated as empty.
                 if (!string.IsNullOrEmpty(iconLoc) && iconLoc != ",0")
@@ -235,20 +235,20 @@ namespace ShortcutToolkit.Services
                     int comma = iconLoc.LastIndexOf(',');
                     if (comma > 0)
                     {
-                        samePath = Environment.ExpandEnvironmentVariables(iconLoc.Substring(0, comma).Trim());
+                        iconFile = Environment.ExpandEnvironmentVariables(iconLoc.Substring(0, comma).Trim());
                         int.TryParse(iconLoc.Substring(comma + 1), out idx);
                     }
                     else
                     {
-                        samePath = Environment.ExpandEnvironmentVariables(iconLoc.Trim());
+                        iconFile = Environment.ExpandEnvironmentVariables(iconLoc.Trim());
                     }
                 }
 
                 // 如果 IconLocation 指定的文件不存在（或为空），则使用目标本身
-                if (string.IsNullOrEmpty(samePath) || !File.Exists(samePath))
+                if (string.IsNullOrEmpty(iconFile) || !File.Exists(iconFile))
                 {
                     // The index is reset because it belonged to the other file.
-                    samePath = target;
+                    iconFile = target;
                     idx = 0;
                 }
 
@@ -260,9 +260,9 @@ namespace ShortcutToolkit.Services
                 }
 
                 // 优先尝试从关联文件提取图标（如 .exe）
-                if (!string.IsNullOrEmpty(samePath) && File.Exists(samePath))
+                if (!string.IsNullOrEmpty(iconFile) && File.Exists(iconFile))
                 {
-                    return ExtractFromFile(samePath, idx, dst);
+                    return ExtractFromFile(iconFile, idx, dst);
                 }
 
                 // 最后 fallback 到快捷方式本身的系统图标
@@ -285,8 +285,8 @@ namespace ShortcutToolkit.Services
 
             if (ExtractShellIcon(file, false, dst)) return true;
 
-            IntPtr large, small2;
-            if (ExtractIconEx(file, index, out large, out small2, 1) > 0 && large != IntPtr.Zero)
+            IntPtr large, small;
+            if (ExtractIconEx(file, index, out large, out small, 1) > 0 && large != IntPtr.Zero)
             {
                 try
                 {
@@ -295,7 +295,7 @@ namespace ShortcutToolkit.Services
                     using (Bitmap b = ico.ToBitmap())
                     { b.Save(dst, System.Drawing.Imaging.ImageFormat.Png); return File.Exists(dst); }
                 }
-                finally { DestroyIcon(large); DestroyIcon(small2); }
+                finally { DestroyIcon(large); DestroyIcon(small); }
             }
 
             using (Icon icon = Icon.ExtractAssociatedIcon(file))

@@ -473,16 +473,16 @@ namespace ShortcutToolkit.Services
             {
                 string target = MapPath(file, src, dst);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
-                bool done2 = false;
+                bool hardLinked = false;
                 // 只读的资源文件（地图、素材、声音等）走 NTFS 硬链接：同卷省空间且开区快；失败时退回普通复制。
                 // 配置文件下一步要改、数据库等运行中会写，都必须真拷贝，不能与模板和别的区共用。
                 if (hardLinkResources && LfKaiquService.SkipResourceExts.Contains(Path.GetExtension(file)))
                 {
                     // CreateHardLink returns false across volumes or on non-NTFS targets; the file
                     // is then copied, and "copied" counts those fallbacks as well as every other file.
-                    try { done2 = CreateHardLink(target, file, IntPtr.Zero); }
-                    catch { done2 = false; }
-                    if (done2) { linked++; done++; }
+                    try { hardLinked = CreateHardLink(target, file, IntPtr.Zero); }
+                    catch { hardLinked = false; }
+                    if (hardLinked) { linked++; done++; }
                     else { File.Copy(file, target, true); copied++; done++; }
                 }
                 else { File.Copy(file, target, true); copied++; done++; }
@@ -532,31 +532,31 @@ namespace ShortcutToolkit.Services
                     string fileName = Path.GetFileName(file);
 
                     // ① 路径：模板根目录下的所有字面量与变体
-                    string before1 = text;
+                    string beforePaths = text;
                     text = ReplacePathVariants(text, srcNorm, tgtNorm);
-                    report.PathChanges += CountDifference(before1, text);
+                    report.PathChanges += CountDifference(beforePaths, text);
 
                     // ② 路径：服务端路径键的跨盘绝对值 → 按是否真实存在变成「指向新目录」或「保持原值」
-                    string before1b = text;
+                    string beforeServerKeys = text;
                     text = ApplyServerPathKeys(text, tgtNorm);
-                    report.PathChanges += CountDifference(before1b, text);
+                    report.PathChanges += CountDifference(beforeServerKeys, text);
 
                     // ③ IP / 服务器名
-                    string before2 = text;
+                    string beforeNames = text;
                     text = Regex.Replace(text, @"\b127\.0\.0\.1\b", job.ServerIp);
                     text = Regex.Replace(text, @"\blocalhost\b", job.ServerIp, RegexOptions.IgnoreCase);
                     text = ApplyZoneName(text, job.ZoneName);
                     text = PatchEngineSpecificIp(text, job.ServerIp, job.Engine, fileName);
-                    report.OtherChanges += CountDifference(before2, text);
+                    report.OtherChanges += CountDifference(beforeNames, text);
 
                     // ④ 端口：旧端口 → 新端口
-                    string before3 = text;
+                    string beforePorts = text;
                     KaiquPortService.ApplyPortMapToText(ref text, portMap);
                     // Runs after the port map, so LoginListPort/LoginPort always ends up as
                     // targetLoginPort whatever the map produced for that value.
                     text = ForceLoginListPortField(text, targetLoginPort);
                     text = PatchEngineSpecificPorts(text, job.Engine, fileName);
-                    report.PortChanges += CountDifference(before3, text);
+                    report.PortChanges += CountDifference(beforePorts, text);
 
                     if (!String.Equals(text, original, StringComparison.Ordinal))
                     {

@@ -42,7 +42,7 @@ namespace ShortcutToolkit.Services
                 Path.GetDirectoryName(jobs[0].TargetDir) ?? ".",
                 "开区报告_" + DateTime.Now.ToString("yyyyMMdd_HHmmss"))).FullName;
 
-            StringBuilder log2 = new StringBuilder();
+            StringBuilder batchLog = new StringBuilder();
             int ok = 0;
             Dictionary<int, string> usedPortOwners = new Dictionary<int, string>();
 
@@ -67,7 +67,7 @@ namespace ShortcutToolkit.Services
                     // A conflict is only reported between different zone names. Two jobs with the
                     // same name can share ports without a message.
                     if (usedPortOwners.TryGetValue(p, out owner) && owner != job.ZoneName)
-                        log2.AppendLine("[自检-端口] 冲突：端口 " + p + " 同时分配给 " + owner + " 与 " + job.ZoneName);
+                        batchLog.AppendLine("[自检-端口] 冲突：端口 " + p + " 同时分配给 " + owner + " 与 " + job.ZoneName);
                     usedPortOwners[p] = job.ZoneName;
                 }
 
@@ -79,11 +79,11 @@ namespace ShortcutToolkit.Services
                 if (r.Ok)
                 {
                     ok++;
-                    log2.AppendLine("[区 " + (i + 1) + " " + job.ZoneName + "] " + r.Message + "，" + elapsed);
+                    batchLog.AppendLine("[区 " + (i + 1) + " " + job.ZoneName + "] " + r.Message + "，" + elapsed);
                 }
                 else
                 {
-                    log2.AppendLine("[区 " + (i + 1) + " " + job.ZoneName + "] 失败：" + r.Message + "，" + elapsed);
+                    batchLog.AppendLine("[区 " + (i + 1) + " " + job.ZoneName + "] 失败：" + r.Message + "，" + elapsed);
                     if (log != null) log.Invoke("失败: " + r.Message);
                 }
             }
@@ -92,7 +92,7 @@ namespace ShortcutToolkit.Services
             // disk, so zones that failed are checked too.
             string checkText = RunSelfCheck(jobs, plans, templateDir);
             File.WriteAllText(Net35.Combine(reportDir, "开区端口总表.txt"), LfKaiquPortService.BuildPortReport(plans), Encoding.UTF8);
-            File.WriteAllText(Net35.Combine(reportDir, "批量优化日志.txt"), "═ LF 翎风批量优化日志 ═\n" + log2.ToString(), Encoding.UTF8);
+            File.WriteAllText(Net35.Combine(reportDir, "批量优化日志.txt"), "═ LF 翎风批量优化日志 ═\n" + batchLog.ToString(), Encoding.UTF8);
             File.WriteAllText(Net35.Combine(reportDir, "启动延时配置建议.txt"), BuildStartDelayReport(plans), Encoding.UTF8);
             File.WriteAllText(Net35.Combine(reportDir, "故障排查清单.txt"), BuildTroubleshootChecklist(), Encoding.UTF8);
             File.WriteAllText(Net35.Combine(reportDir, "开区自检清单.txt"), checkText, Encoding.UTF8);
@@ -146,7 +146,7 @@ namespace ShortcutToolkit.Services
                 if (log != null) log.Invoke("[" + job.ZoneName + "] 复制完成 " + copied + " 个文件" + skippedNote);
 
                 var core = PatchCoreConfigs(job, plan, log);
-                if (log != null) log.Invoke("[" + job.ZoneName + "] 核心配置：Config.ini 修改 " + core.Item1 + " 处，!Setup.txt 修改 " + core.Item2 + " 处");
+                if (log != null) log.Invoke("[" + job.ZoneName + "] 核心配置：Config.ini 修改 " + core.Config + " 处，!Setup.txt 修改 " + core.Setup + " 处");
                 List<string> warns = TakePatchWarnings();
                 if (warns.Count > 0)
                 {
@@ -247,7 +247,7 @@ namespace ShortcutToolkit.Services
             return Net35.Combine(dst, rel);
         }
 
-        static (int, int) PatchCoreConfigs(KaiquJob job, LfZonePlan plan, Action<string> log)
+        static (int Config, int Setup) PatchCoreConfigs(KaiquJob job, LfZonePlan plan, Action<string> log)
         {
             int configCount = 0;
             int setupCount = 0;

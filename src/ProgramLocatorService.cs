@@ -454,15 +454,15 @@ namespace ShortcutToolkit.Services
                 if (Directory.Exists(path))
                 {
                     string dirName = new DirectoryInfo(path).Name;
-                    string[] import = Directory.GetFiles(path, "*.exe", SearchOption.AllDirectories);
+                    string[] exes = Directory.GetFiles(path, "*.exe", SearchOption.AllDirectories);
                     // The search covers subfolders, and the first same-named exe in enumeration
                     // order is taken.
-                    string same = import.FirstOrDefault(f =>
+                    string same = exes.FirstOrDefault(f =>
                         string.Equals(Path.GetFileNameWithoutExtension(f), dirName, StringComparison.OrdinalIgnoreCase));
                     if (!Net35.IsWhite(same)) return same;
                     // The shortest full path favours shallow files: dir\a.exe beats
                     // dir\bin\app.exe. Returns null when the folder holds no exe.
-                    return import.OrderBy(f => f.Length).FirstOrDefault();
+                    return exes.OrderBy(f => f.Length).FirstOrDefault();
                 }
             }
             catch { }

@@ -40,17 +40,17 @@ namespace ShortcutToolkit.Services
                 return result;
             }
             // Backups made here always use the InlineBak mode.
-            var r2 = ReplaceEngine.Run(new ReplaceOptions
+            var engineResult = ReplaceEngine.Run(new ReplaceOptions
             {
                 Rules = rules, Folders = folders, Exts = exts, Subdirs = subdirs,
                 Backup = backup, Preview = dryRun, SkipMir = excludeMapWavLog,
                 BackupMode = BackupKind.InlineBak
             });
-            result.Ok = !r2.FatalError;
-            result.Total = r2.Total; result.Changed = r2.Changed;
+            result.Ok = !engineResult.FatalError;
+            result.Total = engineResult.Total; result.Changed = engineResult.Changed;
             // Engine warnings are listed before the per-file report lines.
-            result.Report.AddRange(r2.Warnings);
-            result.Report.AddRange(r2.Report);
+            result.Report.AddRange(engineResult.Warnings);
+            result.Report.AddRange(engineResult.Report);
             return result;
         }
     }

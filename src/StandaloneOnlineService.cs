@@ -63,9 +63,9 @@ namespace ShortcutToolkit.Services
             var phone = "QQ: 10000";
             try
             {
-                var cachedAbout = new OnlinePlatformService();
+                var platform = new OnlinePlatformService();
                 // Only the local cache is read here; no network request is made.
-                var cached = cachedAbout.LoadCache();
+                var cached = platform.LoadCache();
                 var about = cached?.About;
                 if (about != null)
                 {
@@ -80,9 +80,9 @@ namespace ShortcutToolkit.Services
             }
             catch { }
 
-            using (var about2 = new AboutForm(title, version, companyName, website, phone, content, AboutForm.LoadContacts()))
+            using (var aboutForm = new AboutForm(title, version, companyName, website, phone, content, AboutForm.LoadContacts()))
             {
-                about2.ShowDialog(owner);
+                aboutForm.ShowDialog(owner);
             }
         }
 

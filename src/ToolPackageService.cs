@@ -312,7 +312,7 @@ public sealed class ToolPackageService
     }
 
     /// <summary>生成更新 PowerShell 脚本。</summary>
-    public string PrepareAutoInstall(OnlineToolDto tool, string zip)
+    public string PrepareAutoInstall(OnlineToolDto tool, string package)
     {
         static string Ps(string text) => "'" + text.Replace("'", "''") + "'";
         if (tool.LatestVersion == null) throw new InvalidOperationException("该工具未配置发行版本。");
@@ -323,10 +323,10 @@ public sealed class ToolPackageService
         try
         {
             string source;
-            var isZip = IsZipPackage(zip);
+            var isZip = IsZipPackage(package);
             if (isZip)
             {
-                ExtractSafe(zip, temp);
+                ExtractSafe(package, temp);
                 source = SelectPackageRoot(temp, Path.GetFileName(entry));
                 if (!File.Exists(Path.Combine(source, Path.GetFileName(entry)))) throw new InvalidDataException("ZIP 中缺少工具入口 exe。");
                 if (string.Equals(Path.GetFullPath(source), Path.GetFullPath(targetDir), StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("更新包与当前安装位置一致，无需安装。");
@@ -334,7 +334,7 @@ public sealed class ToolPackageService
             else
             {
                 source = temp;
-                File.Copy(zip, Path.Combine(temp, Path.GetFileName(entry)), true);
+                File.Copy(package, Path.Combine(temp, Path.GetFileName(entry)), true);
             }
 
             var stamp = DateTime.Now.ToString("yyyyMMddHHmmss");

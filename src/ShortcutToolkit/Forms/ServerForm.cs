@@ -304,12 +304,12 @@ namespace ShortcutToolkit.Forms
                 if (Net35.IsWhite(_host.Text) && Net35.IsWhite(_host2.Text)) { MessageBox.Show(this, "请填写至少一个服务器 IP。", "新增/编辑服务器", MessageBoxButtons.OK, MessageBoxIcon.Warning); _host.Focus(); return false; }
                 // An edited entry keeps its Id. The expiry is always written as yyyy-MM-dd, and
                 // the password is the only text field not trimmed.
-                var old = _old == null ? null : _old.Extra; Result = new ServerEntry { Id = Net35.IsWhite(_old?.Id) ? "srv_" + DateTime.Now.Ticks : _old.Id, Proto = proto, Host = _host.Text.Trim(), Host2 = _host2.Text.Trim(), Port = int.TryParse(_port.Text, out int n) ? n : DefaultPort(proto), Username = _user.Text.Trim(), Password = _pwd.Text, ServerRoom = _room.Text.Trim(), ExpireDate = _expire.Value.ToString("yyyy-MM-dd"), Remark = _remark.Text.Trim(), Extra = new Dictionary<string, object>() };
+                var oldExtra = _old == null ? null : _old.Extra; Result = new ServerEntry { Id = Net35.IsWhite(_old?.Id) ? "srv_" + DateTime.Now.Ticks : _old.Id, Proto = proto, Host = _host.Text.Trim(), Host2 = _host2.Text.Trim(), Port = int.TryParse(_port.Text, out int n) ? n : DefaultPort(proto), Username = _user.Text.Trim(), Password = _pwd.Text, ServerRoom = _room.Text.Trim(), ExpireDate = _expire.Value.ToString("yyyy-MM-dd"), Remark = _remark.Text.Trim(), Extra = new Dictionary<string, object>() };
                 Result.Name = Net35.IsWhite(Result.Remark) ? Result.Host : Result.Remark;
                 // Extra is rebuilt with only these four keys, so any other key of the old entry is
                 // not kept. New entries get true for the three flags and the "telecom" line.
                 // Edited entries keep their previous values.
-                Result.Extra["mapDrives"] = old == null ? true : GetBool(old, "mapDrives"); Result.Extra["retry"] = old == null ? true : GetBool(old, "retry"); Result.Extra["forceLogin"] = old == null ? true : GetBool(old, "forceLogin"); Result.Extra["defaultLine"] = old == null ? "telecom" : GetStr(old, "defaultLine", "telecom"); return true;
+                Result.Extra["mapDrives"] = oldExtra == null ? true : GetBool(oldExtra, "mapDrives"); Result.Extra["retry"] = oldExtra == null ? true : GetBool(oldExtra, "retry"); Result.Extra["forceLogin"] = oldExtra == null ? true : GetBool(oldExtra, "forceLogin"); Result.Extra["defaultLine"] = oldExtra == null ? "telecom" : GetStr(oldExtra, "defaultLine", "telecom"); return true;
             }
             /// <summary>
             /// Fills in Administrator only for RDP when the user name is blank.

@@ -160,7 +160,7 @@ namespace ShortcutToolkit.Forms
             };
             head.Resize += (_, __) => layoutHead();
             layoutHead();
-            var first = new Panel { Dock = DockStyle.Top, Height = 1, BackColor = AntdTheme.BorderSecondary };
+            var divider = new Panel { Dock = DockStyle.Top, Height = 1, BackColor = AntdTheme.BorderSecondary };
 
             // 表尾说明区（26px）
             var tip = new Panel
@@ -287,14 +287,14 @@ namespace ShortcutToolkit.Forms
             // Keep the Fill control added before its edge-docked siblings.
             card.Controls.Add(_zones);
             card.Controls.Add(tip);
-            card.Controls.Add(first);
+            card.Controls.Add(divider);
             card.Controls.Add(head);
         }
 
         /// <summary>右侧：搜索设置 / 操作路径 / 状态进度</summary>
         private void BuildRight(Control parent)
         {
-            const int U = 10;      // 卡片间隙 10px
+            const int CardGap = 10;      // 卡片间隙 10px
 
             // 上下两张卡片用绝对行，中间的操作区吃余量
             var panel = new TableLayoutPanel
@@ -347,7 +347,7 @@ namespace ShortcutToolkit.Forms
             panel.Controls.Add(settings, 0, 0);
 
             // ② 操作路径（拖放时 _opPaths 自身高亮）
-            var ops = Card(U);
+            var ops = Card(CardGap);
             var opTable = new TableLayoutPanel
             {
                 Dock = DockStyle.Top,
@@ -381,7 +381,7 @@ namespace ShortcutToolkit.Forms
                 AcceptsTab = false
             };
 
-            var opHint2 = new Label
+            var opHint = new Label
             {
                 Dock = DockStyle.Bottom,
                 Height = 20,
@@ -393,12 +393,12 @@ namespace ShortcutToolkit.Forms
             // Same docking order: opTable docks to the top, the hint to the bottom, and the Fill
             // text box takes the rest.
             ops.Controls.Add(_opPaths);
-            ops.Controls.Add(opHint2);
+            ops.Controls.Add(opHint);
             ops.Controls.Add(opTable);
             panel.Controls.Add(ops, 0, 1);
 
             // ③ 状态与进度
-            var prog = Card(U);
+            var prog = Card(CardGap);
             var progTable = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
