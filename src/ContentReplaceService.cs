@@ -359,7 +359,7 @@ namespace ShortcutToolkit.Services
                 string name = Path.GetFileName(file) + "." + now.ToString("HHmmss") + ".bak";
                 string bak = Net35.Combine(dir, name);
                 int i = 0;
-                while (File.Exists(bak)) { string name2 = Path.GetFileName(file) + "." + now.ToString("HHmmss") + "_" + (++i) + ".bak"; bak = Net35.Combine(dir, name2); }
+                while (File.Exists(bak)) bak = Net35.Combine(dir, Path.GetFileName(file) + "." + now.ToString("HHmmss") + "_" + (++i) + ".bak");
                 File.Copy(file, bak);
             }
         }

@@ -76,7 +76,7 @@ namespace ShortcutToolkit.Services
             // The key combines the path as given (lower-cased) with the file's size and last-write
             // ticks, so an edited file gets a new icon_ file. Folders always key as "dir". Only
             // the first 16 hex characters of the MD5 are kept.
-            string key = Md5("v5:" + originalPath.ToLowerInvariant() + ":" + FreshKey(abs, isDir)).Substring(0, 16);
+            string key = Md5(CacheVer + ":" + originalPath.ToLowerInvariant() + ":" + FreshKey(abs, isDir)).Substring(0, 16);
             string dst = Net35.Combine(AppPaths.IconDir, "icon_" + key + ".png");
             // A zero-length file left by a failed save does not count as a hit and is rebuilt.
             if (File.Exists(dst) && new FileInfo(dst).Length > 0) return dst;

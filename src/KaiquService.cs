@@ -172,7 +172,6 @@ namespace ShortcutToolkit.Services
 
         public static KaiquService.Result Run(KaiquJob job, MirPortSet templatePorts = null, Action<string> log = null, Action<int, int, string> progress = null)
         {
-            string phase = job.ZoneName;
             if (Net35.IsWhite(job.BaseDir) || !Directory.Exists(job.BaseDir)) return Fail("模板目录不存在");
             if (Net35.IsWhite(job.ZoneName)) return Fail("请填写新区名称");
             if (Net35.IsWhite(job.TargetDir)) return Fail("请填写新区输出目录");
@@ -186,12 +185,10 @@ namespace ShortcutToolkit.Services
             {
                 if (!job.Overwrite) return Fail("输出目录已存在，未勾选覆盖，已保护跳过: " + job.TargetDir);
                 log?.Invoke("覆盖：先把原目录改名保留（复制成功后再删除）: " + job.TargetDir);
-                string kept;
                 // Renames rather than deletes; retired stays null when there was nothing to move.
                 // A failed rename stops here, so the template is never copied over the old zone.
-                Result cleared = ClearDirectory(job.TargetDir, out kept, log);
+                Result cleared = ClearDirectory(job.TargetDir, out retired, log);
                 if (!cleared.Ok) return Fail("原目录改名失败，未覆盖: " + cleared.Message);
-                retired = kept;
             }
             // 有效端口 = 用户填的「起始登录端口」（否则网关端口，再否则 7000 默认），统一用它做映射与覆盖。
             if (templatePorts == null) templatePorts = KaiquPortService.ParseTemplate(job.BaseDir);
@@ -203,10 +200,10 @@ namespace ShortcutToolkit.Services
             try
             {
                 log?.Invoke("[" + job.ZoneName + "] 复制模板 → " + job.TargetDir);
-                int copied = CopyDirectory(job.BaseDir, job.TargetDir, msg => log?.Invoke(msg), true, (d, t, p) => progress?.Invoke(d, t, "[" + phase + "] 复制"));
+                int copied = CopyDirectory(job.BaseDir, job.TargetDir, msg => log?.Invoke(msg), true, (d, t, p) => progress?.Invoke(d, t, "[" + job.ZoneName + "] 复制"));
                 log?.Invoke(String.Format("[{0}] 复制 {1} 个文件", job.ZoneName, copied));
 
-                PatchReport report = PatchEngineConfig(job, job.BaseDir, map, effectiveLoginPort, msg => log?.Invoke(msg), (d, t, p) => progress?.Invoke(d, t, "[" + phase + "] 修改配置"));
+                PatchReport report = PatchEngineConfig(job, job.BaseDir, map, effectiveLoginPort, msg => log?.Invoke(msg), (d, t, p) => progress?.Invoke(d, t, "[" + job.ZoneName + "] 修改配置"));
                 log?.Invoke(String.Format("[{0}] 已扫描 {1} 个文本配置，修改 {2} 个；路径涉及 {3} 个文件，端口涉及 {4} 个文件，区名/IP 涉及 {5} 个文件",
                     job.ZoneName, report.Scanned, report.Modified, report.PathChanges, report.PortChanges, report.OtherChanges));
                 if (report.Modified == 0)
@@ -400,8 +397,7 @@ namespace ShortcutToolkit.Services
            keptPath = 改名保留的旧目录（无需清理时为 null）。 */
         public static Result ClearDirectory(string path, Action<string> log = null)
         {
-            string keptPath;
-            return ClearDirectory(path, out keptPath, log);
+            return ClearDirectory(path, out _, log);
         }
 
         public static Result ClearDirectory(string path, out string keptPath, Action<string> log = null)

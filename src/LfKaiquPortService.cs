@@ -98,7 +98,7 @@ namespace ShortcutToolkit.Services
                 int bumpCount = 0;
                 // On any conflict the whole base moves up by ZoneInterval, so every port shifts
                 // together and the fixed offsets from Base never change.
-                while (plan.Ports.AllPorts().Where(p => IsBlacklisted(p) || used.Contains(p) || reserved.Contains(p)).Distinct().ToList().Count > 0)
+                while (plan.Ports.AllPorts().Any(p => IsBlacklisted(p) || used.Contains(p) || reserved.Contains(p)))
                 {
                     // 偏移基准前先校验：新 Base 不得越过 MaxBasePort（LoginGate=Base 是端口空间上限）
                     if (cursor + ZoneInterval > MaxBasePort)

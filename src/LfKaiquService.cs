@@ -119,12 +119,10 @@ namespace ShortcutToolkit.Services
             {
                 if (!job.Overwrite) return Fail("输出目录已存在，未勾选覆盖，已保护跳过: " + job.TargetDir);
                 if (log != null) log.Invoke("覆盖：先把原目录改名保留（复制成功后再删除）: " + job.TargetDir);
-                string clearedOldLocal;
                 // The existing folder is renamed rather than deleted, so a failed copy can still
                 // get it back. If the rename fails, nothing is copied into the existing folder.
-                Result cleared = ClearDirectory(job.TargetDir, out clearedOldLocal, log);
+                Result cleared = ClearDirectory(job.TargetDir, out clearedOld, log);
                 if (!cleared.Ok) return Fail("原目录改名失败，未覆盖: " + cleared.Message);
-                clearedOld = clearedOldLocal;
             }
 
             try
@@ -134,10 +132,7 @@ namespace ShortcutToolkit.Services
                 // reported.
                 ClearPatchWarnings();
                 if (log != null) log.Invoke("[" + job.ZoneName + "] 复制模板 → " + job.TargetDir + "（跳过大资源=" + job.SkipBigResources + "）");
-                int copied;
-                int skipped;
-                Dictionary<string, int> skippedByExt;
-                copied = CopyDirectory(job.BaseDir, job.TargetDir, job.SkipBigResources, log, out skipped, out skippedByExt);
+                int copied = CopyDirectory(job.BaseDir, job.TargetDir, job.SkipBigResources, log, out int skipped, out var skippedByExt);
                 string skippedNote = job.SkipBigResources && skipped > 0
                     ? "，跳过大资源 " + skipped + " 个（" + Net35.Join("、", skippedByExt.OrderByDescending(kv => kv.Value).Take(6).Select(kv => kv.Key + " " + kv.Value)) + "）"
                     : "";
@@ -588,8 +583,7 @@ namespace ShortcutToolkit.Services
             }
             // With no section given, every line in the file with this key is rewritten, whichever
             // section it is in. Nothing is warned when the key is absent.
-            string r = Regex.Replace(text, @"(?im)^(\s*" + Regex.Escape(key) + @"\s*[=:]\s*)([^\r\n;]*)", m2 => m2.Groups[1].Value + value);
-            return r != text ? r : text;
+            return Regex.Replace(text, @"(?im)^(\s*" + Regex.Escape(key) + @"\s*[=:]\s*)([^\r\n;]*)", m2 => m2.Groups[1].Value + value);
         }
 
         static string SetIniValueOrAdd(string text, string section, string key, string value)
@@ -722,8 +716,7 @@ namespace ShortcutToolkit.Services
 
         public static Result ClearDirectory(string path, Action<string> log = null)
         {
-            string unused;
-            return ClearDirectory(path, out unused, log);
+            return ClearDirectory(path, out _, log);
         }
 
         public static Result ClearDirectory(string path, out string keptPath, Action<string> log = null)
