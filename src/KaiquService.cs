@@ -24,7 +24,7 @@ namespace ShortcutToolkit.Services
         // 子目录类键：保留新区根目录名，按目录名兜底定位
         private static readonly string[] SubDirKeys = new[] { "EnvirPath", "ScriptDir", "ScriptPath", "LogPath", "LogDir", "ConfigPath", "UpdateDir", "ClientPath", "BackupPath", "脚本目录" };
         // 配置行：键 = 值
-        private static readonly System.Text.RegularExpressions.Regex IniKeyLine = new System.Text.RegularExpressions.Regex(@"(?im)^(\s*)([A-Za-z_\u4e00-\u9fa5][\w\.]*)(\s*[=:]\s*)([^\r\n]*)");
+        private static readonly Regex IniKeyLine = new Regex(@"(?im)^(\s*)([A-Za-z_\u4e00-\u9fa5][\w\.]*)(\s*[=:]\s*)([^\r\n]*)");
 
         /// <summary>
         /// Outcome of a service call; Message holds the text shown to the user on success or
@@ -42,7 +42,7 @@ namespace ShortcutToolkit.Services
         // ---------------------------------------------------------------------
         public static string DetectEngine(string templateDir)
         {
-            if (Net35.IsWhite(templateDir) || !System.IO.Directory.Exists(templateDir)) return "自动识别失败";
+            if (Net35.IsWhite(templateDir) || !Directory.Exists(templateDir)) return "自动识别失败";
 
             // 1) !Setup.txt 文本指纹
             string fromSetup = MatchEngineMarkers(ReadTextSafe(FindSetupFile(templateDir)), true);
@@ -54,12 +54,12 @@ namespace ShortcutToolkit.Services
             HashSet<string> fileNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string f in allFiles)
             {
-                fileNames.Add(System.IO.Path.GetFileName(f));
+                fileNames.Add(Path.GetFileName(f));
             }
             HashSet<string> dirNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string d in SafeDirs(templateDir))
             {
-                dirNames.Add(System.IO.Path.GetFileName(d));
+                dirNames.Add(Path.GetFileName(d));
             }
 
             bool HasFile(string name) { return fileNames.Contains(name); }
@@ -170,7 +170,7 @@ namespace ShortcutToolkit.Services
             catch { return ""; }
         }
 
-        public static KaiquService.Result Run(KaiquJob job, MirPortSet templatePorts = null, Action<string> log = null, Action<int, int, string> progress = null)
+        public static Result Run(KaiquJob job, MirPortSet templatePorts = null, Action<string> log = null, Action<int, int, string> progress = null)
         {
             if (Net35.IsWhite(job.BaseDir) || !Directory.Exists(job.BaseDir)) return Fail("模板目录不存在");
             if (Net35.IsWhite(job.ZoneName)) return Fail("请填写新区名称");
@@ -239,7 +239,7 @@ namespace ShortcutToolkit.Services
             }
         }
 
-        public static KaiquService.Result RunBatch(IList<KaiquJob> jobs, string templateDir, int baseLoginPort, int portBlockStep, bool overwrite, Action<string> log = null, Action<int, int, string> progress = null)
+        public static Result RunBatch(IList<KaiquJob> jobs, string templateDir, int baseLoginPort, int portBlockStep, bool overwrite, Action<string> log = null, Action<int, int, string> progress = null)
         {
             MirPortSet ports = KaiquPortService.ParseTemplate(templateDir);
             if (log != null) log("批量预生成 " + jobs.Count + " 个区，模板端口 " + ports.LoginListPort + "，模板共识别 " + ports.AllPorts.Count + " 个端口");

@@ -14,7 +14,7 @@ namespace ShortcutToolkit.Services
         /// <summary>
         /// 动态调用 COM 成员 —— 走运行时反射,缺什么就返回 null,不会让进程死掉。
         /// </summary>
-        private static object InvokeCom(object target, string name, System.Reflection.BindingFlags flags, params object[] args)
+        private static object InvokeCom(object target, string name, BindingFlags flags, params object[] args)
         {
             // A null target comes from a failed earlier step, so chained calls end in null instead
             // of throwing. Public and Instance are always added to the given flags.
@@ -22,7 +22,7 @@ namespace ShortcutToolkit.Services
             try
             {
                 return target.GetType().InvokeMember(name,
-                    flags | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance,
+                    flags | BindingFlags.Public | BindingFlags.Instance,
                     null, target, args);
             }
             catch { return null; }

@@ -283,7 +283,7 @@ namespace ShortcutToolkit.Services
         {
             try
             {
-                string exe = System.Windows.Forms.Application.ExecutablePath ?? "";
+                string exe = Application.ExecutablePath ?? "";
                 string localSha = System.IO.File.Exists(exe) ? ComputeSha256(exe) : "(读不到)";
                 string localVer = VersionService.CurrentAppVersion;
                 bool match = !Net35.IsWhite(version.Sha256) &&
@@ -315,7 +315,7 @@ namespace ShortcutToolkit.Services
                             System.IO.File.Delete(log);
                         System.IO.File.AppendAllText(log,
                             string.Format("[{0:yyyy-MM-dd HH:mm:ss}] {1}{2}", DateTime.Now, text, Environment.NewLine),
-                            System.Text.Encoding.UTF8);
+                            Encoding.UTF8);
                         return;   // 这一处写成功就够了
                     }
                     catch { }
@@ -356,7 +356,7 @@ namespace ShortcutToolkit.Services
             try
             {
                 if (string.IsNullOrWhiteSpace(remoteSha256)) return false;
-                var exe = System.Windows.Forms.Application.ExecutablePath;
+                var exe = Application.ExecutablePath;
                 if (string.IsNullOrEmpty(exe) || !System.IO.File.Exists(exe)) return false;
                 var localSha = ComputeSha256(exe);
                 return !string.IsNullOrEmpty(localSha) &&
@@ -370,10 +370,10 @@ namespace ShortcutToolkit.Services
             // Shares Write and Delete so the file can be hashed while other handles hold it open.
             using (var fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read,
                        System.IO.FileShare.Read | System.IO.FileShare.Write | System.IO.FileShare.Delete))
-            using (var sha = System.Security.Cryptography.SHA256.Create())
+            using (var sha = SHA256.Create())
             {
                 var bytes = sha.ComputeHash(fs);
-                var sb = new System.Text.StringBuilder(bytes.Length * 2);
+                var sb = new StringBuilder(bytes.Length * 2);
                 // Lowercase hex, 64 characters; callers compare ignoring case.
                 foreach (var x in bytes) sb.Append(x.ToString("x2"));
                 return sb.ToString();
@@ -430,7 +430,7 @@ namespace ShortcutToolkit.Services
                 progress = new DownloadProgressForm("下载更新包");
                 progress.Show(_owner);
                 file = await _packages.DownloadToolPackageAsync(tool,
-                    new System.Progress<int>(progress.Report),
+                    new Progress<int>(progress.Report),
                     System.Threading.CancellationToken.None);
                 // This process exits right after starting the script.
                 string script = _packages.PrepareAutoInstall(tool, file);
@@ -459,20 +459,20 @@ namespace ShortcutToolkit.Services
                 WriteUpdateLog("更新失败：" + ex.Message);
                 if (file != null)
                 {
-                    System.Windows.Forms.MessageBox.Show(_owner,
+                    MessageBox.Show(_owner,
                         "自动安装不可用，已打开下载目录，请关闭工具后手动安装完整包。\n\n原因：" + ex.Message,
-                        "手动安装", System.Windows.Forms.MessageBoxButtons.OK,
-                        System.Windows.Forms.MessageBoxIcon.Information);
+                        "手动安装", MessageBoxButtons.OK,
+                        MessageBoxIcon.Information);
                     // Selects the downloaded package in Explorer for manual install.
                     Process.Start("explorer.exe", "/select,\"" + file + "\"");
                 }
                 else
                 {
-                    System.Windows.Forms.MessageBox.Show(_owner,
+                    MessageBox.Show(_owner,
                         "更新包下载失败，当前工具可继续使用。\n\n" + ex.Message +
                         "\n\n（最常见原因：后台该版本记录的 SHA-256/大小与实际文件不一致，需重新发布该版本。）",
-                        "下载失败", System.Windows.Forms.MessageBoxButtons.OK,
-                        System.Windows.Forms.MessageBoxIcon.Information);
+                        "下载失败", MessageBoxButtons.OK,
+                        MessageBoxIcon.Information);
                 }
             }
             finally
@@ -516,7 +516,7 @@ namespace ShortcutToolkit.Services
                 if (System.IO.File.Exists(path))
                 {
                     var dict = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(
-                        System.IO.File.ReadAllText(path, System.Text.Encoding.UTF8));
+                        System.IO.File.ReadAllText(path, Encoding.UTF8));
                     if (dict != null) return dict;
                 }
             }
@@ -560,7 +560,7 @@ namespace ShortcutToolkit.Services
                         dict[slug] = version;
                         System.IO.File.WriteAllText(path,
                             Newtonsoft.Json.JsonConvert.SerializeObject(dict, Newtonsoft.Json.Formatting.Indented),
-                            System.Text.Encoding.UTF8);
+                            Encoding.UTF8);
                         break;
                     }
                     catch { }
