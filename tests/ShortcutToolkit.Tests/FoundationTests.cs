@@ -30,7 +30,7 @@ namespace ShortcutToolkit.Tests
             return seen;
         }
 
-        // J1: a start opens the chosen tool window; a second start while one runs says so and exits.
+        // A start opens the chosen tool window; a second start while one runs says so and exits.
         [Fact]
         public void StartOpensToolWindowAndSecondStartIsRefused()
         {

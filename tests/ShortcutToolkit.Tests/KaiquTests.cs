@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ShortcutToolkit.Tests
 {
-    /// <summary>J17 zones from a template (KaiquService, KaiquConfigService, KaiquPortService) and J18 start/stop.</summary>
+    /// <summary>Zones from a template (KaiquService, KaiquConfigService, KaiquPortService) and their start/stop.</summary>
     public class KaiquTests : IDisposable
     {
         private readonly TempDir _t = new TempDir();
@@ -32,7 +32,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J17_DetectEngine_SetupFingerprintFirst_ThenFilesDirsAndExeBanners()
+        public void DetectEngine_SetupFingerprintFirst_ThenFilesDirsAndExeBanners()
         {
             string Case(string name, params string[] files)
             {
@@ -51,7 +51,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J17_Run_CopiesAndRewritesPathsIpNamePorts_BacksUp_SelfChecks_OverwritesThroughKeptDir()
+        public void Run_CopiesAndRewritesPathsIpNamePorts_BacksUp_SelfChecks_OverwritesThroughKeptDir()
         {
             MakeTemplate();
             string tgt = Path.Combine(_t.Path, "out", "zone2");
@@ -95,7 +95,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J17_Run_RewritesPathKeysInCrlfConfigsToo()
+        public void Run_RewritesPathKeysInCrlfConfigsToo()
         {
             _t.File("tpl/Mir200/!Setup.txt", "[Server]\r\nGameDirectory=E:\\MirOld\\\r\nDBPath=\"E:\\MirOld\\Mir200\\DB\\Hero.db\"\r\nHeroDBPath=F:\\Gone\\Gone.db\r\n");
             _t.File("tpl/Mir200/DB/Hero.db", "db");
@@ -106,7 +106,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J17_RunBatch_FallsBackToGatePortThen7000_WarnsOnSamePortsAndLoopback_ExportsPlan()
+        public void RunBatch_FallsBackToGatePortThen7000_WarnsOnSamePortsAndLoopback_ExportsPlan()
         {
             MakeTemplate();
             string Out(string n) => Path.Combine(_t.Path, "out", n);
@@ -137,7 +137,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J17_Run_RefusesMissingTemplateBlankNameOrTarget()
+        public void Run_RefusesMissingTemplateBlankNameOrTarget()
         {
             _t.Dir("tpl");
             Assert.Equal("模板目录不存在", KaiquService.Run(new KaiquJob { BaseDir = Path.Combine(_t.Path, "nope"), ZoneName = "a", TargetDir = "x" }).Message);
@@ -146,7 +146,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J17_KaiquConfigService_LoadAppliesNonBlankOverrides_SaveWritesTheSameKeys()
+        public void KaiquConfigService_LoadAppliesNonBlankOverrides_SaveWritesTheSameKeys()
         {
             string file = Path.Combine(AppPaths.DataDir, "kaiqu-config.json");
             string had = File.Exists(file) ? File.ReadAllText(file) : null;
@@ -173,7 +173,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J17_ParseTemplate_KeyedPortsOrBareNumbers_AllocatePlans_SkipsConflictsUnlessTold()
+        public void ParseTemplate_KeyedPortsOrBareNumbers_AllocatePlans_SkipsConflictsUnlessTold()
         {
             MakeTemplate();
             var tpl = KaiquPortService.ParseTemplate(Tpl);
@@ -229,7 +229,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J18_StartBatchAndController_StopZoneStopsOnlyProcessesUnderItsFolder()
+        public void StartBatchAndController_StopZoneStopsOnlyProcessesUnderItsFolder()
         {
             string z1 = _t.Dir("Zone1"), z10 = _t.Dir("Zone10"), ctl = _t.Dir("ctl");
             StandIn(z1, "DBServer.exe"); StandIn(z1 + "/Mir200", "M2Server.exe"); StandIn(z1 + "/LoginGate", "LoginGate.exe");
@@ -251,7 +251,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J18_RefusesBlankOrMissingFolders_AndFoldersWithoutPrograms()
+        public void RefusesBlankOrMissingFolders_AndFoldersWithoutPrograms()
         {
             string empty = _t.Dir("empty"), missing = Path.Combine(_t.Path, "missing");
             var stop = KaiquService.StopZone("  ");

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ShortcutToolkit.Tests
 {
-    /// <summary>J19 LF engine zones: LfKaiquPortService port plans and LfKaiquService.RunBatch.</summary>
+    /// <summary>LF engine zones: LfKaiquPortService port plans and LfKaiquService.RunBatch.</summary>
     public class LfKaiquTests : IDisposable
     {
         private readonly TempDir _t = new TempDir();
@@ -34,7 +34,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J19_PlanZones_LinksEveryPortToBase_BuildPortReport()
+        public void PlanZones_LinksEveryPortToBase_BuildPortReport()
         {
             var plans = LfKaiquPortService.PlanZones(23000, 2, 2, "", _log.Add);
             // Base 24000 would give M2Server.GatePort 23000, zone 1's LoginGate, so zone 2 moves on to 25000.
@@ -56,7 +56,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J19_PlanZones_BumpsWholeBaseOnConflict_ClampsGates_StopsAtTheBaseLimit()
+        public void PlanZones_BumpsWholeBaseOnConflict_ClampsGates_StopsAtTheBaseLimit()
         {
             // 22300 is the LogServer port of Base 23000, so the whole zone moves up by 1000.
             var bumped = LfKaiquPortService.PlanZones(23000, 1, 12, "22300").Single();
@@ -70,7 +70,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J19_RunBatch_PatchesCoreAndOtherConfigs_FixesReadOnlyDb_WritesReportFolder()
+        public void RunBatch_PatchesCoreAndOtherConfigs_FixesReadOnlyDb_WritesReportFolder()
         {
             MakeTemplate();
             var jobs = new List<KaiquJob>
@@ -112,7 +112,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J19_RunBatch_RefusesMissingPlans_FlagsSharedPortsAndDatabases_KeepsExistingTargets()
+        public void RunBatch_RefusesMissingPlans_FlagsSharedPortsAndDatabases_KeepsExistingTargets()
         {
             MakeTemplate("SqliteDBFile=D:\\Shared\\ApexM2.db\n");
             var plan = LfKaiquPortService.PlanZones(23000, 1, 1, "").Single();

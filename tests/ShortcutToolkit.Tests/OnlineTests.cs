@@ -17,7 +17,7 @@ using static ShortcutToolkit.Tests.UiTest;
 
 namespace ShortcutToolkit.Tests
 {
-    /// <summary>J12 notice ticker and J13 update, through StandaloneOnlineService and the platform stand-in.</summary>
+    /// <summary>Notice ticker and update, through StandaloneOnlineService and the platform stand-in.</summary>
     public class OnlineTests : IDisposable
     {
         private const string Slug = "sync-tool";

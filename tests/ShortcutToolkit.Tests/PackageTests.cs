@@ -14,7 +14,7 @@ using Xunit;
 
 namespace ShortcutToolkit.Tests
 {
-    /// <summary>J22 published software and J23 tool packages, against a static platform on 127.0.0.1.</summary>
+    /// <summary>Published software and tool packages, against a static platform on 127.0.0.1.</summary>
     public class PackageTests : IDisposable
     {
         private static readonly string[] Written = { AppPaths.DataDir, Path.Combine(AppPaths.Root, "programs"), Path.Combine(AppPaths.Root, "icons"), Path.Combine(AppPaths.Root, "tools") };
@@ -64,7 +64,7 @@ namespace ShortcutToolkit.Tests
         private sealed class Seen : IProgress<int> { public readonly List<int> V = new List<int>(); public void Report(int v) { lock (V) V.Add(v); } }
 
         [Fact]
-        public async Task J22_CategoryItems_Find_IconDownload_InstallPlainFileAndZip()
+        public async Task CategoryItems_Find_IconDownload_InstallPlainFileAndZip()
         {
             _t.File("icons/a.png", "PNG");
             _t.File("files/setup.exe", "MZ plain");
@@ -109,7 +109,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public async Task J22_Install_RefusesThirdPartyNoUrlZipWithoutExeOrEscapingPaths_AndHttpErrors()
+        public async Task Install_RefusesThirdPartyNoUrlZipWithoutExeOrEscapingPaths_AndHttpErrors()
         {
             Zip("files/docs.zip", "readme.txt");
             Zip("files/evil.zip", "../evil.txt");
@@ -139,7 +139,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public async Task J23_NeedsInstall_InstallZipThenExe_RecordsVersion_DownloadApp_PrepareAutoInstall()
+        public async Task NeedsInstall_InstallZipThenExe_RecordsVersion_DownloadApp_PrepareAutoInstall()
         {
             Zip("pkg/tool.zip", "Tool/Tool.exe", "Tool/data.txt");
             string exeFile = _t.File("pkg/tool.exe", "MZ new");
@@ -186,7 +186,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public async Task J23_RefusesBadSizeHashOrContent_UnsafePaths_MissingEntry_AndNoPlatform()
+        public async Task RefusesBadSizeHashOrContent_UnsafePaths_MissingEntry_AndNoPlatform()
         {
             Zip("pkg/other.zip", "Tool/Other.exe");
             _t.File("pkg/tool.exe", "MZ new");

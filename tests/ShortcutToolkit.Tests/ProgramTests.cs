@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ShortcutToolkit.Tests
 {
-    /// <summary>J20 program layout (ProgramLayoutService) and J21 local program binding (ProgramLocatorService).</summary>
+    /// <summary>Program layout (ProgramLayoutService) and local program binding (ProgramLocatorService).</summary>
     public class ProgramTests : IDisposable
     {
         private readonly string _store = Path.Combine(AppPaths.DataDir, "programs-local.json");
@@ -37,7 +37,7 @@ namespace ShortcutToolkit.Tests
             ids.Select((id, i) => new ShortcutItem { Id = id, Name = id.ToUpperInvariant(), Order = i }).ToList();
 
         [Fact]
-        public void J20_Layout_HideRenamePinOrderThenApply_ForgetAndRestore()
+        public void Layout_HideRenamePinOrderThenApply_ForgetAndRestore()
         {
             var db = new ToolkitDb();
             ProgramLayoutService.SetHidden(db, "a");
@@ -70,7 +70,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J20_Layout_NullStoreBlankIdsAndDuplicates()
+        public void Layout_NullStoreBlankIdsAndDuplicates()
         {
             Assert.Equal(0, ProgramLayoutService.HiddenCount(null));
             Assert.Equal(0, ProgramLayoutService.RestoreHidden(null));
@@ -101,7 +101,7 @@ namespace ShortcutToolkit.Tests
         private static OnlineSoftwareDto Bar => new OnlineSoftwareDto { Id = 9002, Slug = "svc1-bar", Name = "BarTool v1.2 (x64)" };
 
         [Fact]
-        public void J21_Locator_BindUnbindOffAndResolveByScan()
+        public void Locator_BindUnbindOffAndResolveByScan()
         {
             using (var t = new TempDir())
             {
@@ -146,7 +146,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J21_Locator_MatchDropPicksEntryFiles()
+        public void Locator_MatchDropPicksEntryFiles()
         {
             using (var t = new TempDir())
             {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ShortcutToolkit.Tests
 {
-    /// <summary>J14 batch content replace (ReplaceService / ReplaceEngine) and J15 batch rename (RenameService).</summary>
+    /// <summary>Batch content replace (ReplaceService / ReplaceEngine) and batch rename (RenameService).</summary>
     public class ReplaceRenameTests
     {
         private static string Read(string path) => File.ReadAllText(path);
@@ -18,7 +18,7 @@ namespace ShortcutToolkit.Tests
             new ReplaceOptions { Folders = folder, Rules = { new ReplaceRule { Find = find, Replace = replace, Regex = regex } } };
 
         [Fact]
-        public void J14_ReplaceService_PreviewThenReplace_SkipsMirLogAndBinary_KeepsInlineBackup()
+        public void ReplaceService_PreviewThenReplace_SkipsMirLogAndBinary_KeepsInlineBackup()
         {
             using (var t = new TempDir())
             {
@@ -52,7 +52,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J14_Engine_SubdirBackup_Undo_AndBackupFolderIsExcluded()
+        public void Engine_SubdirBackup_Undo_AndBackupFolderIsExcluded()
         {
             using (var t = new TempDir())
             using (var cache = new TempDir())
@@ -89,7 +89,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J14_Escapes_ParseAndDriveAMultiLineRule()
+        public void Escapes_ParseAndDriveAMultiLineRule()
         {
             Assert.Equal("a\tbA中\\d\\z\\", ReplaceEngine.ParseEscapes(@"a\tb\x41\u4E2D\d\\z\", true));
             Assert.Equal("~1|\\x|\\u12", ReplaceEngine.ParseEscapes(@"\x7e1|\x|\u12", true));
@@ -106,7 +106,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J14_RefusedRuns_RegexErrorBlankInputAndEmptyMatchWarning()
+        public void RefusedRuns_RegexErrorBlankInputAndEmptyMatchWarning()
         {
             using (var t = new TempDir())
             {
@@ -130,7 +130,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J14_Exclusions_ExtListExecutablesAndExcludedDirs()
+        public void Exclusions_ExtListExecutablesAndExcludedDirs()
         {
             using (var t = new TempDir())
             {
@@ -162,7 +162,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J14_RuleMatching_CaseWholeWordSequenceNoChangeAndCap()
+        public void RuleMatching_CaseWholeWordSequenceNoChangeAndCap()
         {
             using (var t = new TempDir())
             {
@@ -194,7 +194,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J14_KeepsFileEncoding()
+        public void KeepsFileEncoding()
         {
             using (var t = new TempDir())
             {
@@ -211,7 +211,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J15_Rename_DryRunThenRealRun_WithSubfolders()
+        public void Rename_DryRunThenRealRun_WithSubfolders()
         {
             using (var t = new TempDir())
             {
@@ -234,7 +234,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J15_Rename_CaseRegexConflictAndTopFolderOnly()
+        public void Rename_CaseRegexConflictAndTopFolderOnly()
         {
             using (var t = new TempDir())
             {
@@ -263,7 +263,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J15_Rename_RefusesBadRegexMissingFolderAndBlankFind()
+        public void Rename_RefusesBadRegexMissingFolderAndBlankFind()
         {
             using (var t = new TempDir())
             {

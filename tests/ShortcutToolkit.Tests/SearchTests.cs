@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ShortcutToolkit.Tests
 {
-    /// <summary>J16 file search (SearchService) and its presets (SearchProfileService).</summary>
+    /// <summary>File search (SearchService) and its presets (SearchProfileService).</summary>
     public class SearchTests : IDisposable
     {
         private readonly TempDir _t = new TempDir();
@@ -33,7 +33,7 @@ namespace ShortcutToolkit.Tests
         private string Rel(SearchHit h) => h.Path.Substring(_t.Path.Length + 1).Replace('\\', '/');
 
         [Fact]
-        public void J16_Search_KeywordsAllOnOneLine_SkipsBlackListed_ExportsCsv()
+        public void Search_KeywordsAllOnOneLine_SkipsBlackListed_ExportsCsv()
         {
             var progress = new List<int>();
             var hits = SearchService.Search(_t.Path, "", "alpha beta", "txt,ini", null, new Seen(progress));
@@ -65,7 +65,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J16_NameExtSizeAndDateFilters()
+        public void NameExtSizeAndDateFilters()
         {
             Assert.Equal(new[] { "b.ini" }, Names("*.INI", "", ""));
             Assert.Equal(new[] { "old.txt" }, Names("ol", "", ""));
@@ -77,7 +77,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J16_KeywordOrExcludeWordsAndOtherFormats()
+        public void KeywordOrExcludeWordsAndOtherFormats()
         {
             Assert.Equal(new[] { "a.txt", "c.cfg" }, Names("", "gamma foo", "", new SearchService.SearchOptions { KeywordOr = true }));
             Assert.Empty(Names("", "gamma foo", ""));
@@ -88,7 +88,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J16_FoldersBlackListMapAndSubdirsAndResultCap()
+        public void FoldersBlackListMapAndSubdirsAndResultCap()
         {
             Assert.Equal(new[] { "Map/f.txt", "a.txt", "backup/e.txt", "old.txt", "sub/d.txt" },
                 Names("", "alpha beta", "", new SearchService.SearchOptions { BlackDirs = "", ExcludeMapWavLog = false }));
@@ -104,7 +104,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J16_Profiles_SaveLoadAndDefaults()
+        public void Profiles_SaveLoadAndDefaults()
         {
             string file = Path.Combine(AppPaths.DataDir, "search-profiles.json");
             string old = File.Exists(file) ? File.ReadAllText(file) : null;

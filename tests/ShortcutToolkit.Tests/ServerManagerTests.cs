@@ -17,7 +17,7 @@ using static ShortcutToolkit.Tests.UiTest;
 namespace ShortcutToolkit.Tests
 {
     /// <summary>
-    /// J2-J9, the server manager: through ServerForm's own wiring (private members by reflection)
+    /// The server manager: through ServerForm's own wiring (private members by reflection)
     /// and through ServerStorage and MasterVault. Modal dialogs are answered by a WinForms timer
     /// that hands each new one to the next queued step.
     /// </summary>
@@ -123,7 +123,7 @@ namespace ShortcutToolkit.Tests
         private static void Seed(params ServerEntry[] entries) { ServerStorage.Save(entries.ToList()); }
 
         [Fact]
-        public void J2_AddEditDeleteAreSavedEncryptedAndBackAfterRestart()
+        public void AddEditDeleteAreSavedEncryptedAndBackAfterRestart()
         {
             var f = NewForm();
             Run(() => Key(f, Keys.Control | Keys.N), d =>
@@ -166,7 +166,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J3_CsvExportImportRoundTripsQuotesAndFlags()
+        public void CsvExportImportRoundTripsQuotesAndFlags()
         {
             var a = Entry("ssh", "10.0.0.2", 2222, "p\"w,1");
             a.Host2 = "10.9.9.2"; a.Remark = "说 \"你好\", 再见"; a.Name = a.Remark;
@@ -217,7 +217,7 @@ namespace ShortcutToolkit.Tests
         private static Action<Form> OpenFile(string path) { return SaveAs(path); }
 
         [Fact]
-        public void J4_CopiedLoginInfoIsClearedAfterTheSetTimeAndCommandIsCopied()
+        public void CopiedLoginInfoIsClearedAfterTheSetTimeAndCommandIsCopied()
         {
             var s = Entry("ssh", "10.0.0.5", 2200, "pw5");
             s.Host2 = "10.9.9.5"; s.Extra["defaultLine"] = "netcom";
@@ -237,7 +237,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J5_ConnectRunsTheClientsWithTheRdpFileAndSelectedLine()
+        public void ConnectRunsTheClientsWithTheRdpFileAndSelectedLine()
         {
             var rdp = Entry("rdp", "10.0.0.6", 3390);
             rdp.Host2 = "10.9.9.6"; rdp.Extra["defaultLine"] = "netcom"; rdp.Extra["mapDrives"] = true; rdp.Extra["retry"] = false; rdp.Extra["forceLogin"] = true;
@@ -272,7 +272,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J6_FirstF5ShowsListenersOnlineAndClosedPortsOffline()
+        public void FirstF5ShowsListenersOnlineAndClosedPortsOffline()
         {
             // Eight probes at once, more than the pool has threads here: every row must be right on the first F5.
             var listeners = Enumerable.Range(0, 8).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToList();
@@ -293,7 +293,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J7_FilterFeedsListAndAddDialogAndExpiringRowsAreRed()
+        public void FilterFeedsListAndAddDialogAndExpiringRowsAreRed()
         {
             var today = DateTime.Today;
             Seed(Entry("rdp", "10.0.0.1", expire: today.AddDays(-1).ToString("yyyy-MM-dd")), Entry(null, "10.0.0.2", expire: today.ToString("yyyy-MM-dd")),
@@ -317,7 +317,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J8_SyncChangeRefusesBlankOrSamePasswordAndShowsTheApiFailure()
+        public void SyncChangeRefusesBlankOrSamePasswordAndShowsTheApiFailure()
         {
             Seed(Entry("rdp", "127.0.0.1", pwd: "old"));
             var f = NewForm();
@@ -340,7 +340,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J9_MasterPasswordSetLocksHidesAndUnlocksTheList()
+        public void MasterPasswordSetLocksHidesAndUnlocksTheList()
         {
             Seed(Entry("ssh", "10.0.0.9", pwd: "pw9"));
             var f = NewForm();

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace ShortcutToolkit.Tests
 {
-    /// <summary>J24 icons, J25 shell helpers, J26 settings and single instance, J27 window and UI helpers.</summary>
+    /// <summary>Icons, shell helpers, settings and single instance, window and UI helpers.</summary>
     public class ShellIconSettingsTests
     {
         private static void Chmod(string path) => Process.Start(new ProcessStartInfo("chmod", "+x \"" + path + "\"") { UseShellExecute = false }).WaitForExit();
@@ -33,7 +33,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J24_Icons_ImageFileIsCachedAndLoaded_ShellOnlyFilesFallBack()
+        public void Icons_ImageFileIsCachedAndLoaded_ShellOnlyFilesFallBack()
         {
             using (var t = new TempDir())
             {
@@ -78,7 +78,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J25_Shell_ExistsRevealRunAndUrlTargets()
+        public void Shell_ExistsRevealRunAndUrlTargets()
         {
             using (var t = new TempDir())
             {
@@ -124,7 +124,7 @@ namespace ShortcutToolkit.Tests
             typeof(SettingsService).GetField("_cache", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
         [Fact]
-        public void J26_Settings_SaveLoadReplaceAndHash()
+        public void Settings_SaveLoadReplaceAndHash()
         {
             string path = AppPaths.SettingsPath;
             string old = File.Exists(path) ? File.ReadAllText(path) : null;
@@ -162,9 +162,9 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J26_SingleInstance_StaleLockIsTakenOver_LiveInstanceRefuses()
+        public void SingleInstance_StaleLockIsTakenOver_LiveInstanceRefuses()
         {
-            // 同一进程里先前的 TryAcquire（如 J1 测试调用 Main）留下的互斥体要先放掉，本测试才像一次新启动
+            // 同一进程里先前的 TryAcquire（如启动测试调用 Main）留下的互斥体要先放掉，本测试才像一次新启动
             var field = typeof(SingleInstanceService).GetField("_mutex", BindingFlags.NonPublic | BindingFlags.Static);
             var held = (Mutex)field.GetValue(null);
             field.SetValue(null, null);
@@ -218,7 +218,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J27_ShowTool_ReusesOpenWindow_UntilClosed()
+        public void ShowTool_ReusesOpenWindow_UntilClosed()
         {
             int made = 0;
             Form last = null;
@@ -247,7 +247,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J27_StyleHelperAndRelayProgress()
+        public void StyleHelperAndRelayProgress()
         {
             using (var primary = new Button())
             using (var secondary = new Button())

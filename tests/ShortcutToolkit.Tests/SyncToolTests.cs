@@ -13,7 +13,7 @@ using static ShortcutToolkit.Tests.UiTest;
 
 namespace ShortcutToolkit.Tests
 {
-    /// <summary>J10 version search and J11 sync, through SyncForm and the services under it.</summary>
+    /// <summary>Version search and sync, through SyncForm and the services under it.</summary>
     public class SyncToolTests : IDisposable
     {
         private static string Ini { get { return Path.Combine(AppPaths.DataDir, "sync-tool.ini"); } }
@@ -67,7 +67,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J10_SearchFilterInvertAndOpen()
+        public void SearchFilterInvertAndOpen()
         {
             var f = NewForm();
             Search(f, _tmp.Path, "");
@@ -109,7 +109,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J11_SyncTickedZonesAndRememberInputs()
+        public void SyncTickedZonesAndRememberInputs()
         {
             var f = NewForm();
             Search(f, _tmp.Path, "");
@@ -160,7 +160,7 @@ namespace ShortcutToolkit.Tests
         }
 
         [Fact]
-        public void J11_ClosingTheWindowStopsTheSyncAndShowsNoResult()
+        public void ClosingTheWindowStopsTheSyncAndShowsNoResult()
         {
             var f = NewForm();
             Search(f, _tmp.Path, "二");
